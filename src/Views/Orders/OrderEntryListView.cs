@@ -1,0 +1,585 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Markup;
+using AltaVo.Models;
+using AltaVo.Services;
+using AltaVo.Views.Shared;
+using Microsoft.Win32;
+
+namespace AltaVo.Views.Orders
+{
+	public class OrderEntryListView : UserControl, IComponentConnector
+	{
+		private const string ImportTip = "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。";
+
+		private static readonly string[] Headers = new string[13]
+		{
+			"序号", "物料编码", "报价书编码", "物料描述", "报价开始时间", "计量单位", "采购数量", "单价", "总价", "计划申报人",
+			"计划申报部门", "备注1", "备注2"
+		};
+
+		private static readonly string[] RequiredHeaders = new string[1] { "物料编码" };
+
+		private static readonly string[] QuickDateOptions = new string[6] { "今天", "本周", "本月", "本季度", "本年", "自定义" };
+
+		private bool _applyingQuickDate;
+
+		private List<OrderEntry> _rows = new List<OrderEntry>();
+
+		internal ComboBox QuickDateCombo;
+
+		internal DatePicker DateFromBox;
+
+		internal DatePicker DateToBox;
+
+		internal ComboBox FieldBox;
+
+		internal TextBox SearchBox;
+
+		internal DataGrid Grid;
+
+		internal TextBlock StatusText;
+
+		private bool _contentLoaded;
+
+		public OrderEntryListView()
+		{
+			InitializeComponent();
+			LoadQuickDates();
+			Grid.Sorting += Grid_Sorting;
+			base.Loaded += delegate
+			{
+				Reload();
+			};
+		}
+
+		private void Reload()
+		{
+			if (!base.IsLoaded)
+			{
+				return;
+			}
+			string field = (FieldBox.SelectedItem as ComboBoxItem)?.Content as string;
+			string search = SearchBox.Text;
+			DateTime? selectedDate = DateFromBox.SelectedDate;
+			string from = ((!selectedDate.HasValue) ? null : selectedDate.GetValueOrDefault().ToString("yyyy-MM-dd"));
+			selectedDate = DateToBox.SelectedDate;
+			List<OrderEntry> list = OrderEntryService.Query(field, search, from, (!selectedDate.HasValue) ? null : selectedDate.GetValueOrDefault().ToString("yyyy-MM-dd"));
+			for (int i = 0; i < list.Count; i++)
+			{
+				list[i].Index = i + 1;
+			}
+			Grid.ItemsSource = list;
+			_rows = list;
+			double num = 0.0;
+			foreach (OrderEntry item in list)
+			{
+				num += item.Total;
+			}
+			StatusText.Text = "共 " + list.Count + " 条记录\u3000总价合计：" + num.ToString("N2");
+		}
+
+		private void Add_Click(object sender, RoutedEventArgs e)
+		{
+			OrderEntry entry = new OrderEntry();
+			if (ShowEditor(entry, isNew: true))
+			{
+				OrderEntryService.Insert(entry);
+				Reload();
+			}
+		}
+
+		private void Edit_Click(object sender, RoutedEventArgs e)
+		{
+			if (!(Grid.SelectedItem is OrderEntry entry))
+			{
+				Warn("请先选中要修改的记录。");
+			}
+			else if (ShowEditor(entry, isNew: false))
+			{
+				OrderEntryService.Update(entry);
+				Reload();
+			}
+		}
+
+		private void Delete_Click(object sender, RoutedEventArgs e)
+		{
+			if (!(Grid.SelectedItem is OrderEntry orderEntry))
+			{
+				Warn("请先选中要删除的记录。");
+			}
+			else if (MessageBox.Show("确定要删除物料编码「" + orderEntry.MaterialCode + "」的记录吗？", "删除确认", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) == MessageBoxResult.OK)
+			{
+				OrderEntryService.Delete(orderEntry.Id);
+				Reload();
+			}
+		}
+
+		private void Search_Click(object sender, RoutedEventArgs e)
+		{
+			Reload();
+		}
+
+		private void Reset_Click(object sender, RoutedEventArgs e)
+		{
+			_applyingQuickDate = true;
+			FieldBox.SelectedIndex = 0;
+			SearchBox.Text = string.Empty;
+			DateFromBox.SelectedDate = null;
+			DateToBox.SelectedDate = null;
+			QuickDateCombo.SelectedIndex = QuickDateOptions.Length - 1;
+			_applyingQuickDate = false;
+			Reload();
+		}
+
+		private void LoadQuickDates()
+		{
+			_applyingQuickDate = true;
+			string[] quickDateOptions = QuickDateOptions;
+			foreach (string content in quickDateOptions)
+			{
+				QuickDateCombo.Items.Add(new ComboBoxItem
+				{
+					Content = content
+				});
+			}
+			QuickDateCombo.SelectedIndex = 0;
+			ApplyQuickDate(0);
+			_applyingQuickDate = false;
+		}
+
+		private void ApplyQuickDate(int index)
+		{
+			DateTime today = DateTime.Today;
+			DateTime from;
+			DateTime to;
+			switch (index)
+			{
+			case 0:
+				from = today;
+				to = today;
+				break;
+			case 1:
+			{
+				int delta = (((int)today.DayOfWeek == 0) ? 6 : ((int)(today.DayOfWeek - 1)));
+				from = today.AddDays(-delta);
+				to = from.AddDays(6.0);
+				break;
+			}
+			case 2:
+				from = new DateTime(today.Year, today.Month, 1);
+				to = from.AddMonths(1).AddDays(-1.0);
+				break;
+			case 3:
+			{
+				int num = (today.Month - 1) / 3;
+				from = new DateTime(today.Year, num * 3 + 1, 1);
+				to = from.AddMonths(3).AddDays(-1.0);
+				break;
+			}
+			case 4:
+				from = new DateTime(today.Year, 1, 1);
+				to = new DateTime(today.Year, 12, 31);
+				break;
+			default:
+				return;
+			}
+			_applyingQuickDate = true;
+			DateFromBox.SelectedDate = from;
+			DateToBox.SelectedDate = to;
+			_applyingQuickDate = false;
+		}
+
+		private void QuickDate_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (!_applyingQuickDate && base.IsLoaded)
+			{
+				ApplyQuickDate(QuickDateCombo.SelectedIndex);
+				Reload();
+			}
+		}
+
+		private void Date_Changed(object sender, SelectionChangedEventArgs e)
+		{
+			if (!_applyingQuickDate && base.IsLoaded)
+			{
+				_applyingQuickDate = true;
+				QuickDateCombo.SelectedIndex = QuickDateOptions.Length - 1;
+				_applyingQuickDate = false;
+				Reload();
+			}
+		}
+
+		private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		{
+			if (Grid.SelectedItem != null)
+			{
+				Edit_Click(sender, e);
+			}
+		}
+
+		private void Export_Click(object sender, RoutedEventArgs e)
+		{
+			if (!(Grid.ItemsSource is List<OrderEntry> list) || list.Count == 0)
+			{
+				Warn("当前列表没有可导出的记录。");
+				return;
+			}
+			SaveFileDialog saveFileDialog = new SaveFileDialog
+			{
+				Title = "导出订单录入",
+				Filter = "Excel 工作簿 (*.xlsx)|*.xlsx",
+				FileName = "订单录入_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx"
+			};
+			if (saveFileDialog.ShowDialog(Window.GetWindow(this)) != true)
+			{
+				return;
+			}
+			try
+			{
+				List<object[]> list2 = new List<object[]>(list.Count);
+				for (int i = 0; i < list.Count; i++)
+				{
+					OrderEntry orderEntry = list[i];
+					list2.Add(new object[13]
+					{
+						(double)(i + 1),
+						orderEntry.MaterialCode,
+						orderEntry.QuoteCode,
+						orderEntry.MaterialDesc,
+						orderEntry.QuoteStartDate,
+						orderEntry.Unit,
+						orderEntry.Quantity,
+						orderEntry.Price,
+						orderEntry.Total,
+						orderEntry.Applicant,
+						orderEntry.Department,
+						orderEntry.Remark,
+						orderEntry.Remark2
+					});
+				}
+				XlsxService.Write(saveFileDialog.FileName, "订单录入", Headers, list2);
+				MessageBox.Show("已导出 " + list.Count + " 条记录到：\n" + saveFileDialog.FileName, "导出完成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("导出失败：" + ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
+		}
+
+		private void Import_Click(object sender, RoutedEventArgs e)
+		{
+			ExcelImportWindow excelImportWindow = new ExcelImportWindow("导入订单录入", "订单录入", "订单录入导入模板.xlsx", Headers, "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。")
+			{
+				Owner = Window.GetWindow(this)
+			};
+			if (excelImportWindow.ShowDialog() != true || string.IsNullOrEmpty(excelImportWindow.SelectedFile))
+			{
+				return;
+			}
+			List<string[]> rows;
+			string text;
+			try
+			{
+				rows = XlsxService.Read(excelImportWindow.SelectedFile);
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("读取文件失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				return;
+			}
+			try
+			{
+				text = ImportRows(rows);
+			}
+			catch (Exception ex2)
+			{
+				MessageBox.Show("写入数据库失败：" + ex2.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				return;
+			}
+			Reset_Click(sender, e);
+			MessageBox.Show(text, "导入结果", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+		}
+
+		private static string ImportRows(List<string[]> rows)
+		{
+			if (rows.Count < 2)
+			{
+				return "文件里没有数据行。\n\n第 1 行应为表头，从第 2 行起是订单数据。";
+			}
+			Dictionary<string, int> dictionary = MapColumns(rows[0]);
+			string[] requiredHeaders = RequiredHeaders;
+			foreach (string key in requiredHeaders)
+			{
+				if (!dictionary.ContainsKey(key))
+				{
+					return "表头缺少「" + key + "」列。\n\n需要的列（顺序不限）：\n" + string.Join("、", Headers);
+				}
+			}
+			List<OrderEntry> list = new List<OrderEntry>();
+			int num = 0;
+			for (int j = 1; j < rows.Count; j++)
+			{
+				string[] row = rows[j];
+				if (IsBlank(row))
+				{
+					continue;
+				}
+				string text = Cell(row, dictionary, "物料编码");
+				if (string.IsNullOrEmpty(text))
+				{
+					num++;
+					continue;
+				}
+				double num2 = Number(row, dictionary, "采购数量");
+				double num3 = Number(row, dictionary, "单价");
+				double num4 = Number(row, dictionary, "总价");
+				if (Cell(row, dictionary, "总价") == null)
+				{
+					num4 = Math.Round(num2 * num3, 2);
+				}
+				list.Add(new OrderEntry
+				{
+					MaterialCode = text,
+					QuoteCode = Cell(row, dictionary, "报价书编码"),
+					MaterialDesc = Cell(row, dictionary, "物料描述"),
+					QuoteStartDate = DateText(Cell(row, dictionary, "报价开始时间")),
+					Unit = Cell(row, dictionary, "计量单位"),
+					Quantity = num2,
+					Price = num3,
+					Total = num4,
+					Applicant = Cell(row, dictionary, "计划申报人"),
+					Department = Cell(row, dictionary, "计划申报部门"),
+					Remark = Cell(row, dictionary, "备注1"),
+					Remark2 = Cell(row, dictionary, "备注2")
+				});
+			}
+			if (list.Count > 0)
+			{
+				OrderEntryService.InsertMany(list);
+			}
+			string text2 = "成功导入 " + list.Count + " 条记录。";
+			if (num > 0)
+			{
+				text2 = text2 + "\n跳过 " + num + " 行：物料编码为空。";
+			}
+			return text2;
+		}
+
+		private static Dictionary<string, int> MapColumns(string[] headerRow)
+		{
+			Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+			for (int i = 0; i < headerRow.Length; i++)
+			{
+				string text = (headerRow[i] ?? string.Empty).Trim();
+				if (text.Length > 0 && !dictionary.ContainsKey(text))
+				{
+					dictionary[text] = i;
+				}
+			}
+			return dictionary;
+		}
+
+		private static string Cell(string[] row, Dictionary<string, int> columns, string header)
+		{
+			if (row == null || !columns.TryGetValue(header, out var value) || value >= row.Length)
+			{
+				return null;
+			}
+			string text = (row[value] ?? string.Empty).Trim();
+			if (text.Length == 0)
+			{
+				return null;
+			}
+			return text;
+		}
+
+		private static double Number(string[] row, Dictionary<string, int> columns, string header)
+		{
+			string text = Cell(row, columns, header);
+			if (text == null)
+			{
+				return 0.0;
+			}
+			double result;
+			return (!double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result) && !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out result)) ? 0.0 : ((result > 0.0) ? result : 0.0);
+		}
+
+		private static string DateText(string text)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return null;
+			}
+			if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out var result) || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+			{
+				return result.ToString("yyyy-MM-dd");
+			}
+			if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var result2) && result2 > 0.0)
+			{
+				try
+				{
+					DateTime dateTime = DateTime.FromOADate(result2);
+					return dateTime.ToString("yyyy-MM-dd");
+				}
+				catch (ArgumentException)
+				{
+				}
+			}
+			return text;
+		}
+
+		private static bool IsBlank(string[] row)
+		{
+			if (row == null)
+			{
+				return true;
+			}
+			string[] array = row;
+			foreach (string value in array)
+			{
+				if (!string.IsNullOrWhiteSpace(value))
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private bool ShowEditor(OrderEntry entry, bool isNew)
+		{
+			return new OrderEntryEditWindow(entry, isNew)
+			{
+				Owner = Window.GetWindow(this)
+			}.ShowDialog().GetValueOrDefault();
+		}
+
+		private void Warn(string message)
+		{
+			MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+		}
+
+		private void Grid_Sorting(object sender, DataGridSortingEventArgs e)
+		{
+			string sortMemberPath = e.Column.SortMemberPath;
+			if (string.IsNullOrEmpty(sortMemberPath))
+			{
+				return;
+			}
+			e.Handled = true;
+			ListSortDirection direction = ((!(e.Column.SortDirection == ListSortDirection.Ascending)) ? ListSortDirection.Ascending : ListSortDirection.Descending);
+			foreach (DataGridColumn column in Grid.Columns)
+			{
+				column.SortDirection = null;
+			}
+			e.Column.SortDirection = direction;
+			int sign = (direction == ListSortDirection.Ascending) ? 1 : (-1);
+			_rows.Sort((OrderEntry a, OrderEntry b) => sign * CompareRows(a, b, sortMemberPath));
+			for (int i = 0; i < _rows.Count; i++)
+			{
+				_rows[i].Index = i + 1;
+			}
+			Grid.Items.Refresh();
+		}
+
+		private static int CompareRows(OrderEntry a, OrderEntry b, string path)
+		{
+			PropertyInfo property = typeof(OrderEntry).GetProperty(path);
+			if (property == null)
+			{
+				return 0;
+			}
+			object value = property.GetValue(a);
+			object value2 = property.GetValue(b);
+			if (value is string)
+			{
+				return string.Compare((string)value, (string)value2, StringComparison.CurrentCulture);
+			}
+			if (value is byte || value is sbyte || value is short || value is ushort || value is int || value is uint || value is long || value is ulong || value is float || value is double || value is decimal)
+			{
+				return Convert.ToDouble(value).CompareTo(Convert.ToDouble(value2));
+			}
+			return string.Compare(Convert.ToString(value), Convert.ToString(value2), StringComparison.CurrentCulture);
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
+		public void InitializeComponent()
+		{
+			if (!_contentLoaded)
+			{
+				_contentLoaded = true;
+				Uri resourceLocator = new Uri("/AltaVo;component/views/orders/orderentrylistview.xaml", UriKind.Relative);
+				Application.LoadComponent(this, resourceLocator);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		void IComponentConnector.Connect(int connectionId, object target)
+		{
+			switch (connectionId)
+			{
+			case 1:
+				((Button)target).Click += Add_Click;
+				break;
+			case 2:
+				((Button)target).Click += Edit_Click;
+				break;
+			case 3:
+				((Button)target).Click += Delete_Click;
+				break;
+			case 4:
+				((Button)target).Click += Import_Click;
+				break;
+			case 5:
+				((Button)target).Click += Export_Click;
+				break;
+			case 6:
+				QuickDateCombo = (ComboBox)target;
+				QuickDateCombo.SelectionChanged += QuickDate_SelectionChanged;
+				break;
+			case 7:
+				DateFromBox = (DatePicker)target;
+				DateFromBox.SelectedDateChanged += Date_Changed;
+				break;
+			case 8:
+				DateToBox = (DatePicker)target;
+				DateToBox.SelectedDateChanged += Date_Changed;
+				break;
+			case 9:
+				((Button)target).Click += Reset_Click;
+				break;
+			case 10:
+				FieldBox = (ComboBox)target;
+				break;
+			case 11:
+				SearchBox = (TextBox)target;
+				break;
+			case 12:
+				((Button)target).Click += Search_Click;
+				break;
+			case 13:
+				Grid = (DataGrid)target;
+				Grid.MouseDoubleClick += Grid_MouseDoubleClick;
+				break;
+			case 14:
+				StatusText = (TextBlock)target;
+				break;
+			default:
+				_contentLoaded = true;
+				break;
+			}
+		}
+	}
+}

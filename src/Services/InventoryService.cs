@@ -96,6 +96,7 @@ namespace AltaVo.Services
                     }
                 }
             }
+            CostService.InvalidateCache();
         }
 
         /// <summary>

@@ -278,35 +278,16 @@ namespace AltaVo.Services
         private static List<PartyRow> ReadParties(SQLiteConnection conn, string unitType)
         {
             var list = new List<PartyRow>();
-            // The same formula is used for customers and suppliers. For a supplier the positive
-            // sign on purchases means the result is what is owed to that supplier.
             const string sql =
                 "SELECT u.id, u.name, u.phone, u.address, u.contact, IFNULL(u.opening_receivable, 0), " +
-                "IFNULL(u.opening_receivable, 0) " +
-                "  + IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0) - IFNULL(d.paid_amount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@sale), 0) " +
-                "  - IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0) - IFNULL(d.paid_amount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@saleReturn), 0) " +
-                "  + IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0) - IFNULL(d.paid_amount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@purchase), 0) " +
-                "  - IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0) - IFNULL(d.paid_amount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@purchaseReturn), 0) " +
-                "  - IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@receipt), 0) " +
-                "  - IFNULL((SELECT SUM(d.total_amount - IFNULL(d.discount,0)) " +
-                "             FROM documents d WHERE d.party_id=u.id AND d.type=@payment), 0) " +
+                UnitService.ReceivableExpression +
                 "FROM units u WHERE u.type = @t ORDER BY u.id";
             using (var cmd = new SQLiteCommand(sql, conn))
             {
                 // Document types are passed as parameters and must match the Chinese type names
                 // stored in documents.type exactly.
                 cmd.Parameters.AddWithValue("@t", unitType);
-                cmd.Parameters.AddWithValue("@sale", "销售单");
-                cmd.Parameters.AddWithValue("@saleReturn", "销售退货单");
-                cmd.Parameters.AddWithValue("@purchase", "进货单");
-                cmd.Parameters.AddWithValue("@purchaseReturn", "进货退货单");
-                cmd.Parameters.AddWithValue("@receipt", "收款单");
-                cmd.Parameters.AddWithValue("@payment", "付款单");
+                UnitService.AddDocTypeParameters(cmd);
                 using (var r = cmd.ExecuteReader())
                 {
                     while (r.Read())

@@ -241,6 +241,7 @@ namespace AltaVo.Services
                 }
                 tx.Commit();
             }
+            CostService.InvalidateCache();
             return changed.Count;
         }
 

@@ -100,8 +100,8 @@ namespace AltaVo.Views.Products
             AdjustRetail = RetailCheck.IsChecked == true;
             AdjustWholesale = WholesaleCheck.IsChecked == true;
             AdjustPurchase = PurchaseCheck.IsChecked == true;
-            Mode = mode == "amount" ? ProductService.PriceAdjustMode.FixedAmount
-                 : mode == "set" ? ProductService.PriceAdjustMode.SetTo
+            Mode = mode == "amount" ? ProductService.PriceAdjustMode.Amount
+                 : mode == "set" ? ProductService.PriceAdjustMode.Set
                  : ProductService.PriceAdjustMode.Percent;
             Value = value;
             DialogResult = true;

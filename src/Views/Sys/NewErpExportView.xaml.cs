@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using AltaVo.Data;
 using AltaVo.Helpers;
 using AltaVo.Services;
 

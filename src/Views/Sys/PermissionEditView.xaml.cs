@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using AltaVo.Data;
 using AltaVo.Helpers;
 using AltaVo.Models;
 using AltaVo.Services;

@@ -376,6 +376,7 @@ namespace AltaVo.Views
             // 查询
             "单据查询中心" => new SalesOrderListView(),
             "库存查询中心" => new InventoryListView(),
+            "订单录入"   => new Orders.OrderEntryListView(),
             // 报表分析
             "进货报表"     => new TradeReportView { Kind = TradeReportKind.Purchase },
             "销售报表"     => new TradeReportView { Kind = TradeReportKind.Sale },

@@ -38,6 +38,7 @@ namespace AltaVo.Views.Modules
                 case BusinessModule.Purchase:
                     UIHelper.AddIcon(IconPanel, "进货单", "进货", UIHelper.Blue);
                     UIHelper.AddIcon(IconPanel, "进货退货单", "进退", UIHelper.Orange);
+                    UIHelper.AddIcon(IconPanel, "订单录入", "订单", UIHelper.Purple);
                     UIHelper.AddIcon(IconPanel, "单据查询中心", "查询", UIHelper.Teal);
                     break;
                 case BusinessModule.Inventory:

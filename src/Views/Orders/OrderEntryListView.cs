@@ -17,7 +17,7 @@ using Microsoft.Win32;
 
 namespace AltaVo.Views.Orders
 {
-	public class OrderEntryListView : UserControl, IComponentConnector
+	public partial class OrderEntryListView : UserControl
 	{
 		private const string ImportTip = "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。";
 
@@ -34,22 +34,6 @@ namespace AltaVo.Views.Orders
 		private bool _applyingQuickDate;
 
 		private List<OrderEntry> _rows = new List<OrderEntry>();
-
-		internal ComboBox QuickDateCombo;
-
-		internal DatePicker DateFromBox;
-
-		internal DatePicker DateToBox;
-
-		internal ComboBox FieldBox;
-
-		internal TextBox SearchBox;
-
-		internal DataGrid Grid;
-
-		internal TextBlock StatusText;
-
-		private bool _contentLoaded;
 
 		public OrderEntryListView()
 		{
@@ -509,77 +493,6 @@ namespace AltaVo.Views.Orders
 				return Convert.ToDouble(value).CompareTo(Convert.ToDouble(value2));
 			}
 			return string.Compare(Convert.ToString(value), Convert.ToString(value2), StringComparison.CurrentCulture);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocator = new Uri("/AltaVo;component/views/orders/orderentrylistview.xaml", UriKind.Relative);
-				Application.LoadComponent(this, resourceLocator);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				((Button)target).Click += Add_Click;
-				break;
-			case 2:
-				((Button)target).Click += Edit_Click;
-				break;
-			case 3:
-				((Button)target).Click += Delete_Click;
-				break;
-			case 4:
-				((Button)target).Click += Import_Click;
-				break;
-			case 5:
-				((Button)target).Click += Export_Click;
-				break;
-			case 6:
-				QuickDateCombo = (ComboBox)target;
-				QuickDateCombo.SelectionChanged += QuickDate_SelectionChanged;
-				break;
-			case 7:
-				DateFromBox = (DatePicker)target;
-				DateFromBox.SelectedDateChanged += Date_Changed;
-				break;
-			case 8:
-				DateToBox = (DatePicker)target;
-				DateToBox.SelectedDateChanged += Date_Changed;
-				break;
-			case 9:
-				((Button)target).Click += Reset_Click;
-				break;
-			case 10:
-				FieldBox = (ComboBox)target;
-				break;
-			case 11:
-				SearchBox = (TextBox)target;
-				break;
-			case 12:
-				((Button)target).Click += Search_Click;
-				break;
-			case 13:
-				Grid = (DataGrid)target;
-				Grid.MouseDoubleClick += Grid_MouseDoubleClick;
-				break;
-			case 14:
-				StatusText = (TextBlock)target;
-				break;
-			default:
-				_contentLoaded = true;
-				break;
-			}
 		}
 	}
 }

@@ -360,11 +360,11 @@ namespace AltaVo.Services
             {
                 names.Insert(0, DefaultStyleName);
             }
-            // A document type with nothing saved still lists "基本样式", because Load builds it from
-            // the defaults.
-            if (names.Count == 0)
+            // Every document type lists "基本样式", saved or not, because Load builds it from the
+            // defaults.
+            if (!names.Contains(DefaultStyleName))
             {
-                names.Add(DefaultStyleName);
+                names.Insert(0, DefaultStyleName);
             }
             else if (names.Contains(DefaultStyleName) && names[0] != DefaultStyleName)
             {
@@ -417,7 +417,7 @@ namespace AltaVo.Services
                 Save(template);
             }
             // When nothing was selected before, an empty value is written back. GetSelectedStyle
-            // then falls back to the first name, which is "基本样式" whenever that name is present.
+            // then falls back to the first name, which is always "基本样式".
             SettingsService.Set(SelectedStylePrefix + "Sales.Sale", selected ?? string.Empty);
             // The flag is written only after every style is saved. A failure part-way means
             // seeding runs again next time, and Save overwrites styles of the same name.

@@ -190,7 +190,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// 插入一张新票据（头 + 明细），事务里同时写两表。
+        /// 插入一张新票据（头 + 明细），事务里同时写两表；新编号写回 document.Id。
         /// </summary>
         public static void Insert(MoneyDocument document)
         {
@@ -205,6 +205,7 @@ namespace AltaVo.Services
                 // Without Commit the transaction is rolled back on dispose, so an exception in any
                 // line leaves no header behind.
                 tran.Commit();
+                document.Id = docId;
             }
         }
 

@@ -28,7 +28,7 @@ namespace AltaVo.Services
             new PermissionGroup { Name = "查询报表", Features = new[] { "进货报表", "销售报表", "库存报表", "利润报表", "现金流水", "回款报表", "库存进出汇总", "库存进出明细" } },
             new PermissionGroup { Name = "其它功能", Features = new[] { "计算器", "记事本", "日历", "汇率换算", "单位换算", "万年历", "打印模板" } },
             new PermissionGroup { Name = "系统管理", Features = new[] { "备份数据", "恢复数据", "系统结存", "系统初始化", "系统配置", "修改密码", "更换操作员", "检查更新", "产品升级", "联系我们", "关于我们", "维护信息" } },
-            new PermissionGroup { Name = "菜单权限", Features = new[] { "销售管理", "进货管理", "库存管理", "财务管理", "报表管理", "基本资料", "辅助工具", "系统设置", "使用教程" } },
+            new PermissionGroup { Name = "菜单权限", Features = new[] { "销售录入", "采购管理", "库存管理", "财务管理", "报表分析", "基础资料", "辅助功能", "系统管理", "帮助" } },
             new PermissionGroup { Name = "操作按钮", Features = new[] { "新增", "修改", "删除", "保存", "打印", "导入", "导出", "历史单据", "批量调价", "刷新" } }
         };
 

@@ -29,6 +29,7 @@ namespace AltaVo.Views.Modules
             UIHelper.AddIcon(IconPanel, "产品升级", "升级", UIHelper.Green);
             UIHelper.AddIcon(IconPanel, "联系我们", "联系", UIHelper.Orange);
             UIHelper.AddIcon(IconPanel, "关于我们", "关于", UIHelper.Blue);
+            UIHelper.AddIcon(IconPanel, "维护信息", "维护", UIHelper.Teal);
         }
     }
 }

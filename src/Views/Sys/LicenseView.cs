@@ -96,19 +96,6 @@ namespace AltaVo.Views.Sys
             catch { }
         }
 
-        /// <summary>
-        /// Only closes when the view sits directly in a TabItem inside a TabControl; otherwise
-        /// nothing happens.
-        /// </summary>
-        private void Exit_Click(object sender, RoutedEventArgs e)
-        {
-            // 关闭所在的标签页
-            TabItem tab = Parent as TabItem;
-            if (tab != null)
-            {
-                TabControl tc = tab.Parent as TabControl;
-                if (tc != null) tc.Items.Remove(tab);
-            }
-        }
+        private void Exit_Click(object sender, RoutedEventArgs e) => UIHelper.RequestCloseCurrentTab();
     }
 }

@@ -178,6 +178,7 @@ namespace AltaVo.Services
                 // Stock moves only after all lines are written, within the same transaction.
                 ApplyOrderInventory(conn, transaction, order.Kind, order.WarehouseId, order.ToWarehouseId, order.Items, reverse: false);
                 transaction.Commit();
+                order.Id = id;
             }
             // The cost cache is cleared only after a successful commit; an exception skips it,
             // which is fine because nothing changed.

@@ -134,11 +134,13 @@ namespace AltaVo.Services
             // committed only after every insert has run.
             if (accounts == null || accounts.Count == 0) return;
             const string sql = "INSERT INTO accounts (code, name, type, balance, remark) VALUES (@code, @name, @type, @balance, @remark)";
+            var next = MaxCodeNumber(GetAllCodes());     // 留空编号时，从这里往后续
             using (var conn = DatabaseService.CreateConnection())
             using (var tran = conn.BeginTransaction())
             {
                 foreach (var a in accounts)
                 {
+                    if (string.IsNullOrWhiteSpace(a.Code)) a.Code = BuildCode(++next);
                     using (var cmd = new SQLiteCommand(sql, conn, tran))
                     {
                         AddParameters(cmd, a);

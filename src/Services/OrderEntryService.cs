@@ -49,8 +49,8 @@ namespace AltaVo.Services
                 }
                 else
                 {
-                    where = " WHERE material_code LIKE @k OR quote_code LIKE @k OR material_desc LIKE @k"
-                          + " OR applicant LIKE @k OR department LIKE @k OR remark LIKE @k OR remark2 LIKE @k";
+                    where = " WHERE (material_code LIKE @k OR quote_code LIKE @k OR material_desc LIKE @k"
+                          + " OR applicant LIKE @k OR department LIKE @k OR remark LIKE @k OR remark2 LIKE @k)";
                 }
             }
             // Each clause starts with WHERE if nothing came before it, and AND otherwise. Any mix

@@ -45,9 +45,11 @@ namespace AltaVo.Services
             var periodIn = new Dictionary<long, double>();
             var periodOut = new Dictionary<long, double>();
             var result = new Dictionary<long, ReportRow>();
+            var withLines = new HashSet<long>();
 
             foreach (FlowLine line in lines)
             {
+                withLines.Add(line.ProductId);
                 if (IsBefore(line.Date, from))
                 {
                     AddTo(beginIn, line.ProductId, line.InQuantity - line.OutQuantity);
@@ -112,7 +114,7 @@ namespace AltaVo.Services
             // 数据库里的在库库存对账补全：缺进销明细的，按库存快照显示
             foreach (StockedProduct stocked in LoadStockedProducts())
             {
-                if (result.ContainsKey(stocked.ProductId) || stocked.Quantity == 0)
+                if (withLines.Contains(stocked.ProductId) || stocked.Quantity == 0)
                 {
                     continue;
                 }
@@ -156,7 +158,8 @@ namespace AltaVo.Services
         {
             List<FlowLine> lines = LoadLines();
             var list = new List<ReportRow>();
-            var running = new Dictionary<string, double>();
+            // 各产品、库房的结存从资料登记的期初库存起算
+            Dictionary<string, double> running = LoadOpeningStock();
 
             foreach (FlowLine line in lines)
             {
@@ -350,6 +353,23 @@ ORDER BY d.date, d.id, i.id", conn))
                 while (reader.Read())
                 {
                     map[reader.GetInt64(0)] = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
+                }
+            }
+            return map;
+        }
+
+        /// <summary>资料登记的期初库存，按“产品|期初库房”。</summary>
+        private static Dictionary<string, double> LoadOpeningStock()
+        {
+            var map = new Dictionary<string, double>();
+            using (SQLiteConnection conn = DatabaseService.CreateConnection())
+            using (SQLiteCommand cmd = new SQLiteCommand(
+                "SELECT id, IFNULL(opening_warehouse_id,0), opening_quantity FROM products WHERE opening_quantity IS NOT NULL AND opening_quantity <> 0", conn))
+            using (SQLiteDataReader reader = cmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    map[reader.GetInt64(0) + "|" + reader.GetInt64(1)] = reader.GetDouble(2);
                 }
             }
             return map;

@@ -68,6 +68,15 @@ namespace AltaVo.Tests
         }
 
         [Fact]
+        public void AccountImportNumbersEachBlankCode()
+        {
+            AccountService.InsertMany(new[] { new Account { Name = "甲" }, new Account { Name = "乙" }, new Account { Name = "丙" } });
+            var codes = AccountService.GetAllCodes();
+            Assert.Equal(codes.Count, codes.Distinct().Count());
+            Assert.Contains(AccountService.BuildCode(3), codes);
+        }
+
+        [Fact]
         public void IncomeExpenseItemSaveEditFindDelete()
         {
             IncomeExpenseService.Insert(new IncomeExpenseItem { Name = "房租", Type = IncomeExpenseService.NormalizeType("支出") });

@@ -41,6 +41,15 @@ namespace AltaVo.Tests
         }
 
         [Fact]
+        public void AllFieldSearchKeepsDateRange()
+        {
+            OrderEntryService.Insert(Entry("M001", "2026-03-01", "赵六"));
+            OrderEntryService.Insert(Entry("M002", "2026-04-15", "赵六"));
+            // 全字段搜索的各列条件整体再受报价日期区间限制
+            Assert.Equal("M002", OrderEntryService.Query("全字段", "赵六", "2026-04-01", "2026-04-30").Single().MaterialCode);
+        }
+
+        [Fact]
         public void ExportThenImportRoundTrip()
         {
             OrderEntryService.Insert(Entry("00123", "2026-05-01", "孙八"));

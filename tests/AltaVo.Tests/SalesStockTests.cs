@@ -153,5 +153,21 @@ namespace AltaVo.Tests
             // Running balance per warehouse.
             Assert.Equal(new[] { 10d, 7d, 8d, 6d, 2d, 1d }, detail.Select(r => r.EndQuantity));
         }
+
+        [Fact]
+        public void StockDetailStartsFromTheRegisteredOpeningStock()
+        {
+            ProductService.SetOpeningStock(new[] { new Product { Id = _product, OpeningQuantity = 100, OpeningWarehouseId = _a } });
+            Save(SalesDocKind.Sale, _a, 10, 10);
+            Assert.Equal(90, ReportService.Query(TradeReportKind.StockDetail, null, null, null).Single().EndQuantity);
+        }
+
+        [Fact]
+        public void StockSummaryBeforeTheFirstDocumentListsNothing()
+        {
+            Save(SalesDocKind.Purchase, _a, 100, 6, "2024-01-10");
+            Save(SalesDocKind.Sale, _a, 10, 10, "2024-01-10");
+            Assert.Empty(ReportService.Query(TradeReportKind.StockSummary, "2024-01-01", "2024-01-09", null));
+        }
     }
 }

@@ -20,7 +20,8 @@ namespace AltaVo.Tests
 
         static TestDb()
         {
-            Directory.CreateDirectory(Root);
+            Directory.CreateDirectory(Path.Combine(Root, "config"));
+            Directory.CreateDirectory(Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>

@@ -50,14 +50,6 @@ namespace AltaVo.Views
                 // 没有读入单据（LoadOrder 已填好单据编号）时开一张新单；切换标签页再次 Loaded 时不重开
                 if (string.IsNullOrEmpty(CodeBox.Text)) NewOrder();
             };
-            PreviewKeyDown += (s, e) =>
-            {
-                if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
-                {
-                    Save_Click(s, e);
-                    e.Handled = true;
-                }
-            };
         }
 
         private string DocTitle => SalesOrder.DocTypeOf(Kind);

@@ -35,13 +35,18 @@ namespace AltaVo.Views.Money
             // 切换选项卡也会再触发 Loaded：只有还没有单据时才开新单
             Loaded += (s, e) =>
             {
-                if (_doc == null)
-                    Show(new MoneyDocument
-                    {
-                        Kind = Kind, Code = MoneyDocService.NextCode(Kind),
-                        Date = DateTime.Today.ToString("yyyy-MM-dd"), Items = new List<MoneyItem>()
-                    });
+                if (_doc == null) NewDocument();
             };
+        }
+
+        /// <summary>开一张同类型的新单。</summary>
+        private void NewDocument()
+        {
+            Show(new MoneyDocument
+            {
+                Kind = Kind, Code = MoneyDocService.NextCode(Kind),
+                Date = DateTime.Today.ToString("yyyy-MM-dd"), Items = new List<MoneyItem>()
+            });
         }
 
         /// <summary>打开一张已保存的单据（单据查询中心「修改」）。</summary>
@@ -176,6 +181,8 @@ namespace AltaVo.Views.Money
             _doc.SyncTotal();
             return _doc;
         }
+
+        private void New_Click(object sender, RoutedEventArgs e) => NewDocument();
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {

@@ -32,16 +32,22 @@ namespace AltaVo.Views.Reports
         /// handlers skip the reload.
         /// </summary>
         private bool _applyingQuickDate;
+        private bool _setUp;
 
         public TradeReportView()
         {
             InitializeComponent();
             // Columns, presets and the first query wait for Loaded, because Reload does nothing
             // until IsLoaded is true.
+            // MainWindow 换标签页时每次回来都会再触发 Loaded：栏目和快捷日期只在第一次设置
             Loaded += (s, e) =>
             {
-                ApplyKind();
-                LoadQuickDates();
+                if (!_setUp)
+                {
+                    _setUp = true;
+                    ApplyKind();
+                    LoadQuickDates();
+                }
                 Reload();
             };
         }

@@ -71,6 +71,8 @@ namespace AltaVo.Views.Tools
             // order.
             if (!_ready || FromCombo.SelectedIndex < 0 || ToCombo.SelectedIndex < 0) return;
 
+            // 结果在换币种之前读出：每次换币种都会按原金额重算结果
+            var resultText = ResultBox.Text;
             var fromIndex = FromCombo.SelectedIndex;
             FromCombo.SelectedIndex = ToCombo.SelectedIndex;
             ToCombo.SelectedIndex = fromIndex;
@@ -79,7 +81,7 @@ namespace AltaVo.Views.Tools
             double result;
             // ResultBox is formatted with group separators ("#,0.######"); NumberStyles.Any lets
             // TryParse accept them, so 1,234.5 becomes the new amount 1234.5.
-            if (double.TryParse(ResultBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out result))
+            if (double.TryParse(resultText, NumberStyles.Any, CultureInfo.CurrentCulture, out result))
                 AmountBox.Text = result.ToString("0.######");
         }
 

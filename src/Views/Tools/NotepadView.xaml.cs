@@ -16,6 +16,7 @@ namespace AltaVo.Views.Tools
     public partial class NotepadView : UserControl
     {
         private string _path;
+        private bool _read;
 
         public NotepadView()
         {
@@ -25,7 +26,8 @@ namespace AltaVo.Views.Tools
             // successful Save As.
             _path = System.IO.Path.Combine(DatabaseService.DatabaseDirectory, "记事本.txt");
 
-            Loaded += delegate { LoadFile(_path); Editor.Focus(); };
+            // 切换标签页回来也会触发 Loaded：文件只在第一次读入，未保存的内容不丢
+            Loaded += delegate { if (!_read) { _read = true; LoadFile(_path); } Editor.Focus(); };
             // PreviewKeyDown catches Ctrl+S before the editor TextBox handles the key;
             // Ctrl+Shift+S also matches.
             PreviewKeyDown += delegate(object s, KeyEventArgs e)

@@ -118,13 +118,14 @@ namespace AltaVo.Views.Tools
 
             // Each SelectedIndex change raises Unit_Changed and recalculates. Setting
             // ValueBox.Text afterwards triggers one more recalculation with the carried-over
-            // value.
+            // value, so the result is read before the swap.
+            string resultText = ResultBox.Text;
             int swap = FromCombo.SelectedIndex;
             FromCombo.SelectedIndex = ToCombo.SelectedIndex;
             ToCombo.SelectedIndex = swap;
 
             // Carry the converted value over as the new input.
-            if (double.TryParse(ResultBox.Text, out double converted))
+            if (double.TryParse(resultText, out double converted))
             {
                 ValueBox.Text = converted.ToString("0.##########");
             }

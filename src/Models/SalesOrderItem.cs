@@ -208,6 +208,7 @@ namespace AltaVo.Models
                     if (amount <= 0) return;
                     _quantity = 1;
                     OnPropertyChanged(nameof(Quantity));
+                    OnPropertyChanged(nameof(Difference));
                     _price = amount;
                     OnPropertyChanged(nameof(Price));
                 }
@@ -222,6 +223,8 @@ namespace AltaVo.Models
                     OnPropertyChanged(nameof(Price));
                 }
                 OnPropertyChanged(nameof(Amount));
+                OnPropertyChanged(nameof(DiscountedPrice));
+                OnPropertyChanged(nameof(DiscountedAmount));
             }
         }
 

@@ -109,10 +109,10 @@ namespace AltaVo.Services
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-                // 自检本身执行失败时不阻断启动，交由后续操作自行报错
-                return;
+                // 自检本身执行失败（如文件损坏到 quick_check 都报错）时不阻断启动，但按疾病处置，本次会话禁止落盘
+                problems.Add(exception.Message);
             }
 
             if (problems.Count > 0)
@@ -649,13 +649,14 @@ namespace AltaVo.Services
             return true;
         }
 
-        // 正常退出：最后一次落盘后删除工作库（连带 WAL/SHM）
+        // 正常退出：最后一次落盘成功后删除工作库（连带 WAL/SHM）
         public static void Shutdown()
         {
             lock (SnapshotLock)
             {
                 if (_stopped) return;
                 StopAutoSnapshot();
+                bool sealedLast = false;
                 try
                 {
                     if (_ready)
@@ -664,7 +665,7 @@ namespace AltaVo.Services
                         SQLiteConnection.ClearAllPools();
                         // The lock is already held, so the core is called directly. _stopped is
                         // set only after this call, which lets this final seal run.
-                        SnapshotCore(); // 末版写入账套
+                        sealedLast = SnapshotCore(); // 末版写入账套
                         SQLiteConnection.ClearAllPools(); // 再清一遍
                     }
                 }
@@ -672,8 +673,8 @@ namespace AltaVo.Services
                 // From here on, Snapshot and any timer callback still queued return without
                 // sealing.
                 _stopped = true;
-                // 疾病会话保留原场（不删工作库及 WAL/SHM），以便鉴定
-                if (_ready && !IntegrityProblem)
+                // 疾病会话保留原场（不删工作库及 WAL/SHM），以便鉴定；末版没落成盘也保留，下次启动接着用
+                if (_ready && !IntegrityProblem && sealedLast)
                 {
                     try { DeleteWorkingCopy(); } catch (Exception) { }
                 }

@@ -222,6 +222,8 @@ namespace AltaVo.Services
             var scripts = new List<string>();
             if (includeArchives)
                 scripts.Add(BuildArchivesScript(products, customers, suppliers, accounts, warehouses, employees, inventory, skippedByType, includeDocs, result));
+            else if (includeDocs)
+                foreach (int skipped in skippedByType.Values) result.SkippedDocuments += skipped;   // 没有档案脚本头时在这里计未导出的单据
             if (includeDocs)
                 scripts.AddRange(BuildDocumentsScripts(docs, products, warehouses, employees, accounts, result));
             return scripts;
@@ -526,9 +528,10 @@ namespace AltaVo.Services
             foreach (var p in products)
             {
                 // When the source code is blank, the fallback is "P" plus the id padded to four
-                // digits, e.g. id 7 gives "P0007" and id 12345 gives "P12345". Adding it to used
-                // stops a later product from reusing it.
-                p.NewCode = Dedupe(p.Code, p.Id, used) ?? "P" + p.Id.ToString("D4");
+                // digits, e.g. id 7 gives "P0007" and id 12345 gives "P12345". It is deduped like
+                // a source code, so an earlier product's code "P0007" makes it "P0007_7", and
+                // adding it to used stops a later product from reusing it.
+                p.NewCode = Dedupe(p.Code, p.Id, used) ?? Dedupe("P" + p.Id.ToString("D4"), p.Id, used);
                 used.Add(p.NewCode);
             }
         }
@@ -553,7 +556,7 @@ namespace AltaVo.Services
             var used = new HashSet<string>();
             foreach (var e in employees)
             {
-                e.NewCode = Dedupe(e.Code, e.Id, used) ?? "E" + e.Id.ToString("D4");
+                e.NewCode = Dedupe(e.Code, e.Id, used) ?? Dedupe("E" + e.Id.ToString("D4"), e.Id, used);
                 used.Add(e.NewCode);
             }
         }
@@ -575,7 +578,7 @@ namespace AltaVo.Services
                 }
                 // The fallback uses five digits, e.g. a purchase with id 42 and no code gives
                 // "JH-00042".
-                d.NewCode = Dedupe(d.Code, d.Id, used) ?? prefix + "-" + d.Id.ToString("D5");
+                d.NewCode = Dedupe(d.Code, d.Id, used) ?? Dedupe(prefix + "-" + d.Id.ToString("D5"), d.Id, used);
                 used.Add(d.NewCode);
             }
         }
@@ -652,8 +655,8 @@ namespace AltaVo.Services
             sb.Append("-- 注意：请按文件名序号顺序执行全部脚本（先 01 档案，再 02 单据）").Append(nl);
             sb.Append("-- 说明：脚本带存在性判断，可重复执行，已导入的数据会自动跳过").Append(nl);
             // Only the archive header lists the skipped documents, and the total is added to
-            // SkippedDocuments here. Document parts pass null, so the documents are not counted
-            // twice.
+            // SkippedDocuments here (BuildAllScripts counts them when no archive script is built).
+            // Document parts pass null, so the documents are not counted twice.
             if (skippedByType != null && skippedByType.Count > 0)
             {
                 var parts = new List<string>();

@@ -45,7 +45,8 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// The cache is filled once and kept until Invalidate sets it back to null.
+        /// The cache is filled once and kept until Invalidate sets it back to null; a failed load
+        /// leaves it null, so the next check loads again.
         /// </summary>
         private static void EnsureCache()
         {
@@ -71,9 +72,9 @@ namespace AltaVo.Services
             }
             catch
             {
-                // On any load error the cache stays empty. CanAccess treats an empty cache as
-                // allow-all, and it will not retry until Invalidate is called.
-                _cache.Clear();   // fall back to default-allow
+                // On any load error the cache stays unloaded. CanAccess then denies, and the next
+                // check tries the load again.
+                _cache = null;   // 读不出权限时拒绝，不放行
             }
         }
 
@@ -107,9 +108,9 @@ namespace AltaVo.Services
             if (App.IsAdmin || App.CurrentUserId <= 0) return true;
             EnsureCache();
             bool allowed;
-            // A feature is denied only when the cache has rows and holds an explicit false for it.
-            // Features without a row are allowed.
-            return _cache.Count == 0 || !_cache.TryGetValue(feature, out allowed) || allowed;
+            // A feature is denied when the rows could not be read, or when the cache holds an
+            // explicit false for it. Features without a row are allowed.
+            return _cache != null && (_cache.Count == 0 || !_cache.TryGetValue(feature, out allowed) || allowed);
         }
 
         /// <returns>feature name -> allowed for a given user (missing means allowed).</returns>

@@ -27,7 +27,8 @@ namespace AltaVo.Services
             string prefix = SalesOrder.CodePrefixOf(kind) + date.ToString("yyyyMMdd");
             string maxCode;
             using (var conn = DatabaseService.CreateConnection())
-            using (var cmd = new SQLiteCommand("SELECT IFNULL(MAX(code), '') FROM documents WHERE code LIKE @prefix", conn))
+            // Longest code first, so "X202403051000" ranks above "X20240305999" as a number would.
+            using (var cmd = new SQLiteCommand("SELECT IFNULL((SELECT code FROM documents WHERE code LIKE @prefix ORDER BY LENGTH(code) DESC, code DESC LIMIT 1), '')", conn))
             {
                 cmd.Parameters.AddWithValue("@prefix", prefix + "%");
                 // IFNULL turns "no matching code" into an empty string, so maxCode is never null
@@ -303,7 +304,7 @@ namespace AltaVo.Services
         private static void UpdateHeader(SQLiteConnection conn, SQLiteTransaction transaction, SalesOrder order)
         {
             using (var cmd = new SQLiteCommand(
-                "UPDATE documents SET code=@code, date=@date, party_id=@party, warehouse_id=@warehouse, to_warehouse_id=@towarehouse, "
+                "UPDATE documents SET type=@type, code=@code, date=@date, party_id=@party, party_type=@partytype, warehouse_id=@warehouse, to_warehouse_id=@towarehouse, "
                 + "handler=@handler, account_id=@account, total_amount=@total, paid_amount=@paid, discount=@discount, remark=@remark, delivery_address=@delivery WHERE id=@id", conn, transaction))
             {
                 AddHeaderParameters(cmd, order);

@@ -21,6 +21,9 @@ namespace AltaVo.Services
         /// </summary>
         private static Dictionary<string, string> _values;
 
+        /// <summary>True when the file exists but could not be read; Save then leaves it alone.</summary>
+        private static bool _unreadable;
+
         public static string Get(string key, string defaultValue)
         {
             EnsureLoaded();
@@ -95,6 +98,7 @@ namespace AltaVo.Services
                 return;
             // Keys ignore case, so "Theme" and "theme" are one setting; a later line wins.
             _values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _unreadable = false;
             try
             {
                 if (!File.Exists(FilePath))
@@ -114,13 +118,16 @@ namespace AltaVo.Services
             }
             catch (Exception)
             {
-                // An unreadable file leaves an empty set, so every Get returns its default.
+                // An unreadable file leaves an empty set, so every Get returns its default, and it
+                // is not overwritten until a Reload reads it.
                 _values.Clear();
+                _unreadable = true;
             }
         }
 
         private static void Save()
         {
+            if (_unreadable) return;   // 读不出来的设置文件不覆盖，免得冲掉原有设置
             try
             {
                 if (!Directory.Exists(DatabaseService.DatabaseDirectory))

@@ -83,8 +83,8 @@ namespace AltaVo.Services
             return path;
         }
 
-        /// <summary>备份当前库：先合并 WAL 到主库，再加密写入备份目录。</summary>
-        public static string Backup(string folder)
+        /// <summary>备份当前库：先合并 WAL 到主库，再加密写入备份目录。keep 为清理旧备份时不删的文件。</summary>
+        public static string Backup(string folder, string keep = null)
         {
             if (string.IsNullOrWhiteSpace(folder))
             {
@@ -108,7 +108,7 @@ namespace AltaVo.Services
             // 备份文件仍是密文 → .hyzbak
             DatabaseCrypto.Encrypt(DatabaseFile, target, true);
             File.SetLastWriteTime(target, now);
-            PruneBackups(folder);
+            PruneBackups(folder, keep);
             return target;
         }
 
@@ -152,7 +152,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>超过保留份数时删除最旧的备份。</summary>
-        private static void PruneBackups(string folder)
+        private static void PruneBackups(string folder, string keep)
         {
             List<string> files;
             try
@@ -167,6 +167,8 @@ namespace AltaVo.Services
             });
             for (int i = BackupKeepCount; i < files.Count; i++)
             {
+                // 正要恢复的那份备份不删
+                if (keep != null && string.Equals(Path.GetFullPath(files[i]), Path.GetFullPath(keep), StringComparison.OrdinalIgnoreCase)) continue;
                 try { File.Delete(files[i]); }
                 catch (Exception) { /* 文件可能仍被占用，跳过 */ }
             }
@@ -179,8 +181,8 @@ namespace AltaVo.Services
             {
                 throw new FileNotFoundException("找不到备份文件：" + backupFile);
             }
-            // 恢复前再保险备份当前数据
-            Backup(BackupFolder);
+            // 恢复前再保险备份当前数据（清理旧备份时留下要恢复的这份）
+            Backup(BackupFolder, backupFile);
             DatabaseService.RestoreFromBackup(backupFile);
             SettingsService.Reload();
             CostService.InvalidateCache();
@@ -382,7 +384,7 @@ namespace AltaVo.Services
             using (SQLiteConnection conn = DatabaseService.CreateConnection())
             using (SQLiteCommand cmd = new SQLiteCommand("UPDATE users SET password=@p WHERE id=@id", conn))
             {
-                cmd.Parameters.AddWithValue("@p", password ?? string.Empty);
+                cmd.Parameters.AddWithValue("@p", HashPassword(password));
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
             }
@@ -391,13 +393,48 @@ namespace AltaVo.Services
         /// <summary>校验指定操作员的当前密码是否正确（修改密码前用）。</summary>
         public static bool VerifyPassword(long id, string password)
         {
+            string stored;
             using (SQLiteConnection conn = DatabaseService.CreateConnection())
-            using (SQLiteCommand cmd = new SQLiteCommand("SELECT COUNT(*) FROM users WHERE id=@id AND password=@p", conn))
+            using (SQLiteCommand cmd = new SQLiteCommand("SELECT password FROM users WHERE id=@id", conn))
             {
                 cmd.Parameters.AddWithValue("@id", id);
-                cmd.Parameters.AddWithValue("@p", password ?? string.Empty);
-                return Convert.ToInt64(cmd.ExecuteScalar()) > 0L;
+                stored = cmd.ExecuteScalar() as string;
             }
+            if (stored == null || !PasswordMatches(stored, password ?? string.Empty)) return false;
+            // 旧版库里的明文密码，登录对上后改存摘要
+            if (stored.Length > 0 && !stored.StartsWith(HashPrefix, StringComparison.Ordinal)) ChangePassword(id, password);
+            return true;
+        }
+
+        private const string HashPrefix = "pbkdf2$";
+
+        /// <summary>空密码存空串（点击登录直接进入）；其它密码存加盐 PBKDF2 摘要，库文件里读不出原文。</summary>
+        private static string HashPassword(string password)
+        {
+            if (string.IsNullOrEmpty(password)) return string.Empty;
+            byte[] salt = new byte[16];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            return HashPrefix + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(DerivePassword(password, salt));
+        }
+
+        private static byte[] DerivePassword(string password, byte[] salt)
+        {
+            using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, 100000,
+                System.Security.Cryptography.HashAlgorithmName.SHA256))
+                return kdf.GetBytes(32);
+        }
+
+        private static bool PasswordMatches(string stored, string password)
+        {
+            // 旧版库的明文密码（含空密码）按原文比较
+            if (!stored.StartsWith(HashPrefix, StringComparison.Ordinal)) return stored == password;
+            string[] parts = stored.Split('$');
+            if (parts.Length != 3 || password.Length == 0) return false;
+            byte[] expected = Convert.FromBase64String(parts[2]);
+            byte[] actual = DerivePassword(password, Convert.FromBase64String(parts[1]));
+            int diff = expected.Length ^ actual.Length;
+            for (int i = 0; i < expected.Length && i < actual.Length; i++) diff |= expected[i] ^ actual[i];
+            return diff == 0;
         }
 
         private static string FormatSize(long bytes)

@@ -244,11 +244,16 @@ namespace AltaVo.Views
             if ((DateTime.Now - _lastActivity).TotalMinutes < minutes) return;
 
             _lastActivity = DateTime.Now;
-            // The activity time is reset before the modal login opens; otherwise the timer would
-            // find the window idle again on its next tick and try to stack another lock while the
-            // dialog is still up.
+            // The timer stops while the modal login is up; otherwise it would keep ticking during
+            // the dialog and stack another lock after each further idle period. It starts again,
+            // with the idle time counted from the new login, once the login succeeds.
+            _lockTimer.Stop();
             if (new LoginWindow { Owner = this }.ShowDialog() == true)
+            {
                 RefreshCurrentUser();
+                _lastActivity = DateTime.Now;
+                _lockTimer.Start();
+            }
             else
             {
                 // Set before Shutdown so MainWindow_Closing sees it and skips the exit

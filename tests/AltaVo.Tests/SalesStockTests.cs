@@ -104,6 +104,10 @@ namespace AltaVo.Tests
             SalesOrderService.Update(loaded);
             Assert.Equal(10, Stock(_a));
             Assert.Equal(-5, Stock(_b));
+            // 改成另一种单据：库存按新类型记，删除时也按新类型撤回
+            loaded.Kind = SalesDocKind.SaleReturn;
+            SalesOrderService.Update(loaded);
+            Assert.Equal(5, Stock(_b));
 
             SalesOrderService.Delete(sale.Id);
             Assert.Equal(10, Stock(_a));
@@ -168,6 +172,25 @@ namespace AltaVo.Tests
             Save(SalesDocKind.Purchase, _a, 100, 6, "2024-01-10");
             Save(SalesDocKind.Sale, _a, 10, 10, "2024-01-10");
             Assert.Empty(ReportService.Query(TradeReportKind.StockSummary, "2024-01-01", "2024-01-09", null));
+        }
+
+        /// <summary>Typing an amount in the entry grid solves the price; every column it feeds is announced.</summary>
+        [Fact]
+        public void EnteredAmountAnnouncesTheColumnsItChanges()
+        {
+            var line = new SalesOrderItem { Quantity = 4, Price = 5, Discount = 0.5 };
+            var raised = new System.Collections.Generic.List<string>();
+            line.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            line.Amount = 40;
+            Assert.Equal(5, line.DiscountedPrice);
+            Assert.Contains("DiscountedPrice", raised);
+            Assert.Contains("DiscountedAmount", raised);
+
+            var empty = new SalesOrderItem { BookQuantity = 3 };
+            raised.Clear();
+            empty.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            empty.Amount = 8;
+            Assert.Equal(new[] { "Quantity", "Difference", "Price", "Amount", "DiscountedPrice", "DiscountedAmount" }, raised);
         }
     }
 }

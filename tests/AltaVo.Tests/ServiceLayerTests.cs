@@ -157,6 +157,24 @@ namespace AltaVo.Tests
             var names = WarehouseService.Query(null).Select(w => w.Name).ToList();
             Assert.Contains("备份前", names);
             Assert.DoesNotContain("备份后", names);
+
+            // 备份目录已满保留份数时恢复最旧的一份：恢复前的保险备份不把它清理掉
+            string oldest = Path.Combine(folder, "data_20000101_000000.hyzbak");
+            File.Move(backup, oldest);
+            SystemService.BackupFolder = folder;
+            SettingsService.Set("System.BackupKeepCount", "1");
+            try
+            {
+                foreach (string other in Directory.GetFiles(folder).Where(f => f != oldest)) File.Delete(other);
+                NewWarehouse("恢复前");
+                SystemService.Restore(oldest);
+                Assert.DoesNotContain("恢复前", WarehouseService.Query(null).Select(w => w.Name));
+            }
+            finally
+            {
+                SettingsService.Remove("System.BackupKeepCount");
+                SettingsService.Remove("System.BackupFolder");
+            }
         }
 
         [Fact]

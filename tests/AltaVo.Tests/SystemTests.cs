@@ -61,8 +61,17 @@ namespace AltaVo.Tests
             SystemService.ChangePassword(id, "abc");
             Assert.True(SystemService.VerifyPassword(id, "abc"));
             Assert.False(SystemService.VerifyPassword(id, ""));
+            // 库文件里不存明文
+            Assert.Equal(0, Scalar("SELECT COUNT(*) FROM users WHERE password LIKE '%abc%'"));
             SystemService.ResetPassword(id);
             Assert.True(SystemService.VerifyPassword(id, ""));
+
+            // 旧版库的明文密码照样能登录，登录后改存摘要
+            Scalar("UPDATE users SET password='old1' WHERE id=@id", id);
+            Assert.False(SystemService.VerifyPassword(id, "old2"));
+            Assert.True(SystemService.VerifyPassword(id, "old1"));
+            Assert.Equal(0, Scalar("SELECT COUNT(*) FROM users WHERE password='old1'"));
+            Assert.True(SystemService.VerifyPassword(id, "old1"));
         }
 
         [Fact]
@@ -82,6 +91,14 @@ namespace AltaVo.Tests
             Assert.False(PermissionService.CanAccess("销售单"));
             Assert.False(PermissionService.CanAccess("采购管理"));
             Assert.True(PermissionService.CanAccess("进货单"));
+
+            // 权限读不出时拒绝，能读了再按存的权限放行
+            Scalar("ALTER TABLE user_permissions RENAME TO user_permissions_off");
+            PermissionService.Invalidate();
+            Assert.False(PermissionService.CanAccess("进货单"));
+            Scalar("ALTER TABLE user_permissions_off RENAME TO user_permissions");
+            Assert.True(PermissionService.CanAccess("进货单"));
+            Assert.False(PermissionService.CanAccess("销售单"));
 
             Operator admin = SystemService.QueryOperators().Single(o => o.IsAdmin);
             PermissionService.Save(admin.Id, map);
@@ -180,6 +197,15 @@ namespace AltaVo.Tests
             Assert.Equal(new[] { "newerp_01_基础档案.sql", "newerp_02_业务单据.sql" }, result.Files.Select(Path.GetFileName));
             Assert.Contains("螺丝", File.ReadAllText(result.Files[0], Encoding.GetEncoding(936)));
             Assert.Contains("JH001", File.ReadAllText(result.Files[1], Encoding.GetEncoding(936)));
+
+            // 无编码商品的补位编码（P + 四位 id）已被前面商品的编码占用：另起一个，不与它共用
+            var blank = new Product { Name = "垫片", Unit = "个" };
+            ProductService.Insert(blank);
+            Scalar("UPDATE products SET code='' WHERE id=@id", blank.Id);
+            Scalar("UPDATE products SET code='P" + blank.Id.ToString("D4") + "' WHERE code='SP0001'");
+            result = NewErpExportService.Export(file);
+            string archives = File.ReadAllText(result.Files[0], Encoding.GetEncoding(936));
+            Assert.Contains("N'P" + blank.Id.ToString("D4") + "_" + blank.Id + "'", archives);
         }
     }
 }

@@ -271,10 +271,11 @@ namespace AltaVo.Views.Accounts
             var text = Cell(row, columns, header);
             if (text == null) return 0;
             double value;
-            // Invariant culture first so "1234.5" reads the same on any machine; the current
-            // culture is tried next for local formats. Unparseable text becomes 0 rather than
+            // Invariant culture first so "1234.5" reads the same on any machine; it takes no
+            // thousands separators, so a comma is left to the current culture ("12,5" is 12.5
+            // where the comma is the decimal mark). Unparseable text becomes 0 rather than
             // rejecting the row.
-            return double.TryParse(text, System.Globalization.NumberStyles.Any,
+            return double.TryParse(text, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.InvariantCulture, out value)
                 || double.TryParse(text, System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.CurrentCulture, out value)

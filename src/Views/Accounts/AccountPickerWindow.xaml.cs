@@ -84,7 +84,8 @@ namespace AltaVo.Views.Accounts
 
         private void Grid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (Grid.SelectedItem != null) Confirm();
+            // 双击在表头、滚动条上不算选中
+            if (Grid.SelectedItem != null && ItemsControl.ContainerFromElement(Grid, e.OriginalSource as DependencyObject) is DataGridRow) Confirm();
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e) { Confirm(); }

@@ -66,8 +66,10 @@ namespace AltaVo.Views.Employees
 
         private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // A double-click with no row selected is ignored instead of showing the prompt.
-            if (Grid.SelectedItem != null)
+            // A double-click with no row selected, or off the rows (column header, scrollbar), is
+            // ignored instead of confirming.
+            if (Grid.SelectedItem != null
+                && ItemsControl.ContainerFromElement(Grid, e.OriginalSource as DependencyObject) is DataGridRow)
                 Confirm();
         }
 

@@ -395,7 +395,8 @@ namespace AltaVo.Views.Orders
 				return 0.0;
 			}
 			double result;
-			return (!double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result) && !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out result)) ? 0.0 : ((result > 0.0) ? result : 0.0);
+			// 不变区域不认千分位，逗号交给本机区域：逗号作小数点的机器上 "12,5" 读作 12.5
+			return (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out result)) ? 0.0 : ((result > 0.0) ? result : 0.0);
 		}
 
 		private static string DateText(string text)

@@ -557,11 +557,11 @@ namespace AltaVo.Views.Products
             {
                 return 0;
             }
-            // The invariant culture is tried first, so "1,234.5" reads as 1234.5 on any machine.
-            // The current culture is the fallback for local formats. NumberStyles.Any also accepts
-            // currency symbols and thousands separators. Zero and negatives both fall through to
-            // 0.
-            if ((double.TryParse(text, System.Globalization.NumberStyles.Any,
+            // The invariant culture is tried first, without thousands separators, so a comma is
+            // left to the current culture: "1,234.5" reads as 1234.5 where the comma groups
+            // thousands, and "12,5" as 12.5 where it is the decimal mark. NumberStyles.Any also
+            // accepts currency symbols. Zero and negatives both fall through to 0.
+            if ((double.TryParse(text, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                      System.Globalization.CultureInfo.InvariantCulture, out double value)
                  || double.TryParse(text, System.Globalization.NumberStyles.Any,
                      System.Globalization.CultureInfo.CurrentCulture, out value)) && value > 0)

@@ -251,7 +251,8 @@ namespace AltaVo.Views.Products
             }
             object va = property.GetValue(a);
             object vb = property.GetValue(b);
-            if (va is string)
+            // Either side may be the text: an empty spec or model is null, not a string.
+            if (va is string || vb is string)
             {
                 return string.Compare((string)va, (string)vb, StringComparison.CurrentCulture);
             }
@@ -514,7 +515,8 @@ namespace AltaVo.Views.Products
         {
             // 双击就把当前行“打上勾再确定”，让双击/确定两种用法都能批量添加下去。
             var picked = Grid.SelectedItem as ProductPickRow;
-            if (picked == null)
+            // 双击在表头、滚动条上不算选中
+            if (picked == null || !(ItemsControl.ContainerFromElement(Grid, e.OriginalSource as DependencyObject) is DataGridRow))
             {
                 return;
             }

@@ -127,9 +127,19 @@ namespace AltaVo.Views.Sys
 
             // The folder is created first so that opening it never targets a missing directory,
             // including the default.
-            if (!System.IO.Directory.Exists(folder))
+            try
             {
-                System.IO.Directory.CreateDirectory(folder);
+                if (!System.IO.Directory.Exists(folder))
+                {
+                    System.IO.Directory.CreateDirectory(folder);
+                }
+            }
+            catch (Exception ex)
+            {
+                // 盘符不存在、路径含非法字符等：提示，不打开
+                MessageBox.Show("无法创建备份目录：" + folder + "\n\n失败原因：" + ex.Message, "提示",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
             }
 
             UIHelper.OpenFolder(folder);

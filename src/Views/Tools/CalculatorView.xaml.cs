@@ -16,6 +16,11 @@ namespace AltaVo.Views.Tools
         /// operator, equals or a unary result.
         /// </summary>
         private bool _fresh = true;
+        /// <summary>
+        /// True when the entry is a percent or unary result: it is fresh for typing, but still the
+        /// operand of a pending operator, so 2 + 9 √ + gives 5.
+        /// </summary>
+        private bool _unaryResult;
         private double _accumulator;
         private string _pending;
         /// <summary>
@@ -82,7 +87,7 @@ namespace AltaVo.Views.Tools
         /// Percent only rescales the entry, so "50 %" gives 0.5 and any pending operator still
         /// applies to it.
         /// </summary>
-        private void Percent_Click(object sender, RoutedEventArgs e) { _entry = Format(Current() / 100.0); _fresh = true; Refresh(); }
+        private void Percent_Click(object sender, RoutedEventArgs e) { _entry = Format(Current() / 100.0); _fresh = true; _unaryResult = true; Refresh(); }
 
         private void Sign_Click(object sender, RoutedEventArgs e)
         {
@@ -133,7 +138,8 @@ namespace AltaVo.Views.Tools
         {
             // A result or fresh entry is not edited; backspace only trims what was typed.
             if (_fresh) return;
-            _entry = _entry.Length <= 1 ? "0" : _entry.Substring(0, _entry.Length - 1);
+            // A lone digit with a sign, such as "-5", goes back to "0", never to a bare "-".
+            _entry = _entry.TrimStart('-').Length <= 1 ? "0" : _entry.Substring(0, _entry.Length - 1);
             Refresh();
         }
 
@@ -149,7 +155,7 @@ namespace AltaVo.Views.Tools
             var current = Current();
             // Chains operators: 2 + 3 × evaluates 2 + 3 first, left to right with no precedence.
             // Pressing a second operator before typing only swaps the pending one.
-            if (!string.IsNullOrEmpty(_pending) && !_fresh)
+            if (!string.IsNullOrEmpty(_pending) && (!_fresh || _unaryResult))
             {
                 double result;
                 // On a zero divisor the warning is shown and all state stays as it was.
@@ -159,7 +165,7 @@ namespace AltaVo.Views.Tools
             }
             else _accumulator = current;
             // A new operator cancels equals repetition.
-            _pending = op; _fresh = true; _lastOperator = null;
+            _pending = op; _fresh = true; _unaryResult = false; _lastOperator = null;
             Refresh();
             HintText.Text = Format(_accumulator) + " " + OperatorText(op);
         }
@@ -181,7 +187,7 @@ namespace AltaVo.Views.Tools
 
         private void Unary(double value)
         {
-            _entry = Format(value); _fresh = true;
+            _entry = Format(value); _fresh = true; _unaryResult = true;
             Refresh();
         }
 

@@ -349,6 +349,13 @@ namespace AltaVo.Views.Tools
             // strings
             if (ax is string as_)
             {
+                // The value column holds formatted numbers ("1,234.5"): when both sides read as
+                // numbers they compare as numbers, so 2 sorts before 10.
+                if (double.TryParse(as_, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double an)
+                    && double.TryParse((string)bx, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double bn))
+                {
+                    return an.CompareTo(bn);
+                }
                 // Both values come from the same property, so bx has the same type as ax.
                 return string.Compare(as_, (string)bx, StringComparison.CurrentCulture);
             }

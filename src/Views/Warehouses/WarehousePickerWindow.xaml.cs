@@ -40,7 +40,8 @@ namespace AltaVo.Views.Warehouses
 
         private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (Grid.SelectedItem != null) Confirm();
+            // 双击在表头、滚动条上不算选中
+            if (Grid.SelectedItem != null && ItemsControl.ContainerFromElement(Grid, e.OriginalSource as DependencyObject) is DataGridRow) Confirm();
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

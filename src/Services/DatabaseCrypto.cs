@@ -132,7 +132,7 @@ namespace AltaVo.Services
             File.Move(temp, dst);
         }
 
-        private static byte[] RandomBytes(int size)
+        internal static byte[] RandomBytes(int size)
         {
             byte[] bytes = new byte[size];
             using (var rng = RandomNumberGenerator.Create())

@@ -412,8 +412,7 @@ namespace AltaVo.Services
         private static string HashPassword(string password)
         {
             if (string.IsNullOrEmpty(password)) return string.Empty;
-            byte[] salt = new byte[16];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            byte[] salt = DatabaseCrypto.RandomBytes(16);
             return HashPrefix + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(DerivePassword(password, salt));
         }
 

@@ -516,7 +516,7 @@ namespace AltaVo.Views.Products
             // 双击就把当前行“打上勾再确定”，让双击/确定两种用法都能批量添加下去。
             var picked = Grid.SelectedItem as ProductPickRow;
             // 双击在表头、滚动条上不算选中
-            if (picked == null || !(ItemsControl.ContainerFromElement(Grid, e.OriginalSource as DependencyObject) is DataGridRow))
+            if (picked == null || FindParent<DataGridRow>(e.OriginalSource as DependencyObject) == null)
             {
                 return;
             }

@@ -35,8 +35,8 @@ namespace AltaVo.Services
         {
             EnsureLoaded();
             // Null values are stored as empty strings, so Get returns "" rather than the default
-            // for such keys.
-            _values[key] = value ?? string.Empty;
+            // for such keys. The file holds one "key=value" per line, so line breaks become spaces.
+            _values[key] = (value ?? string.Empty).Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
             Save();
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using AltaVo.Models;
 using AltaVo.Services;
@@ -142,6 +144,46 @@ namespace AltaVo.Tests
 
             DatabaseService.Initialize();
             Assert.Single(WarehouseService.Query("封存测试仓ZX"));
+
+            // 工作库坏到自检本身报错：按疾病处置（本次不落盘），再从账套接班
+            using (var conn = DatabaseService.CreateConnection())
+            using (var cmd = new SQLiteCommand("WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x+1 FROM n WHERE x<300) "
+                + "INSERT INTO products (name) SELECT printf('%0200d', x) FROM n; PRAGMA wal_checkpoint(TRUNCATE);", conn))
+                cmd.ExecuteNonQuery();
+            long root, pageSize;
+            using (var conn = DatabaseService.CreateConnection())
+            using (var cmd = new SQLiteCommand("SELECT rootpage FROM sqlite_master WHERE name='products'", conn))
+            using (var size = new SQLiteCommand("PRAGMA page_size", conn))
+            {
+                root = Convert.ToInt64(cmd.ExecuteScalar());
+                pageSize = Convert.ToInt64(size.ExecuteScalar());
+            }
+            SQLiteConnection.ClearAllPools();
+            using (var file = new FileStream(DatabaseService.WorkingFile, FileMode.Open))
+            {
+                file.Position = (root - 1) * pageSize;
+                file.WriteByte(0x77);
+            }
+            DatabaseService.Initialize();
+            Assert.True(DatabaseService.IntegrityProblem);
+            SQLiteConnection.ClearAllPools();
+            foreach (string suffix in new[] { "", "-wal", "-shm" }) File.Delete(DatabaseService.WorkingFile + suffix);
+            DatabaseService.Initialize();
+            Assert.False(DatabaseService.IntegrityProblem);
+
+            // 退出时末版落不了盘（检查点被读事务占住）：工作库留着，下次启动接着用，数据不丢。
+            // 同一进程里再开一班，如同重新启动程序。
+            typeof(DatabaseService).GetField("_stopped", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            using (var reader = DatabaseService.CreateConnection())
+            {
+                using (var begin = new SQLiteCommand("BEGIN; SELECT COUNT(*) FROM warehouses;", reader))
+                    begin.ExecuteScalar();
+                NewWarehouse("未落盘仓ZY");
+                DatabaseService.Shutdown();
+                Assert.True(File.Exists(DatabaseService.WorkingFile));
+            }
+            DatabaseService.Initialize();
+            Assert.Single(WarehouseService.Query("未落盘仓ZY"));
         }
 
         [Fact]

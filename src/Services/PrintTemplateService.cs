@@ -8,7 +8,7 @@ using AltaVo.Models.Printing;
 namespace AltaVo.Services
 {
     /// <summary>
-    /// 打印样式（Spec §30、§31）。
+    /// 打印样式。
     ///
     /// 样式保存在 SystemSettings 键值表里，不新建数据表。键名 PrintTemplate.{单据}.{样式名}，
     /// 正文是 JSON 序列化的 PrintTemplate。
@@ -84,7 +84,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// 把纸张预设名转成实打尺寸（Spec §4.1.1）。不认识的名字返回 false ——
+        /// 把纸张预设名转成实打尺寸。不认识的名字返回 false ——
         /// "自定义"也走这条（以用户录入的宽高为准，那边的 Paper.Width/Height 本来就是实打数）。
         /// </summary>
         public static bool TryGetPresetSize(string size, out double width, out double height)
@@ -155,7 +155,7 @@ namespace AltaVo.Services
             return !string.IsNullOrEmpty(size) && PaperPresets.ContainsKey(size);
         }
 
-        /// <summary>默认样式（Spec §4.1.2）。</summary>
+        /// <summary>默认样式。</summary>
         public static PrintTemplate GetDefault(string docKey)
         {
             PrintTemplate template = new PrintTemplate { DocKey = docKey };
@@ -276,7 +276,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// 单据明细默认打印列（Spec §5，§13 优化）。
+        /// 单据明细默认打印列。
         /// 销售 / 采购及退货共用一套列。
         /// </summary>
         private static string[] ColumnKeysOf(string docKey)
@@ -318,7 +318,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// 旧版设置键（没有样式名的那版，只一份）（Spec 升级说明）。
+        /// 旧版设置键（没有样式名的那版，只一份）。
         /// 老用户升级上来，他之前保存的那份模板不能就这么丢了。
         /// </summary>
         private static string LegacyKeyOf(string docKey)
@@ -443,7 +443,7 @@ namespace AltaVo.Services
         }
 
         /// <summary>
-        /// 删一个样式（Spec §31.2.3）。"基本样式"删不掉，等价于恢复默认。
+        /// 删一个样式。"基本样式"删不掉，等价于恢复默认。
         /// 删的是它时，选中项会落回"基本样式"（GetSelectedStyle 自己兜这一条）。
         /// </summary>
         public static void DeleteStyle(string docKey, string styleName)
@@ -523,7 +523,7 @@ namespace AltaVo.Services
                 return fallback;
             }
 
-            // 以缺失项补齐（Spec §5.9—§5.10）
+            // 以缺失项补齐
             PrintTemplate merged = new PrintTemplate
             {
                 DocKey = docKey,
@@ -743,7 +743,7 @@ namespace AltaVo.Services
             SetSelectedStyle(template.DocKey, style);
         }
 
-        /// <summary>恢复默认样式（Spec §4.1.3）。styleName 传 null 或"基本样式"恢复的就是默认基本样式。</summary>
+        /// <summary>恢复默认样式。styleName 传 null 或"基本样式"恢复的就是默认基本样式。</summary>
         public static void ResetToDefault(string docKey, string styleName)
         {
             if (string.IsNullOrEmpty(docKey))
@@ -880,7 +880,7 @@ namespace AltaVo.Services
             return candidate;
         }
 
-        /// <summary>去掉回车换行（Spec §5.11）。</summary>
+        /// <summary>去掉回车换行。</summary>
         public static string SafeText(string text)
         {
             if (string.IsNullOrEmpty(text))

@@ -688,10 +688,10 @@ namespace AltaVo.Services
                     // ProductName, Quantity and the default has Spec between ProductName and
                     // Quantity, Spec lands after ProductName. With no earlier neighbour found it
                     // goes first.
-                    int result_index = result.FindIndex(delegate (PrintColumnSetting x) { return x.Key == fallback[previous].Key; });
-                    if (result_index >= 0)
+                    int anchorIndex = result.FindIndex(delegate (PrintColumnSetting x) { return x.Key == fallback[previous].Key; });
+                    if (anchorIndex >= 0)
                     {
-                        position = result_index + 1;
+                        position = anchorIndex + 1;
                         break;
                     }
                 }

@@ -376,9 +376,9 @@ namespace AltaVo.Services
         {
             if (!string.IsNullOrEmpty(column.Header))
                 return column.Header;
-            PrintColumnData snapshot = FindColumn(data.Columns, column.Key);
-            if (snapshot != null)
-                return snapshot.Header;
+            PrintColumnData dataColumn = FindColumn(data.Columns, column.Key);
+            if (dataColumn != null)
+                return dataColumn.Header;
             // The key itself is the last-resort header text.
             return column.Key;
         }

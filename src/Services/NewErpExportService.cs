@@ -145,7 +145,7 @@ namespace AltaVo.Services
             var batches = new List<string>();
             foreach (string s in scripts)
             {
-                var sb = new List<string>();
+                var batchLines = new List<string>();
                 // SqlCommand cannot run a script that contains GO, because GO is a client-side
                 // batch separator. Each script is therefore cut into batches here, on lines that
                 // hold only GO in any case. This needs the generator to put GO on its own line.
@@ -153,16 +153,16 @@ namespace AltaVo.Services
                 {
                     if (line.Trim().Equals("GO", StringComparison.OrdinalIgnoreCase))
                     {
-                        string batch = string.Join("\n", sb.ToArray()).Trim();
+                        string batch = string.Join("\n", batchLines.ToArray()).Trim();
                         // Back-to-back GO lines would give empty batches; those are dropped rather
                         // than sent.
                         if (batch.Length > 0) batches.Add(batch);
-                        sb.Clear();
+                        batchLines.Clear();
                     }
-                    else sb.Add(line);
+                    else batchLines.Add(line);
                 }
                 // Text after the last GO still forms a batch.
-                string last = string.Join("\n", sb.ToArray()).Trim();
+                string last = string.Join("\n", batchLines.ToArray()).Trim();
                 if (last.Length > 0) batches.Add(last);
             }
 
@@ -415,8 +415,8 @@ namespace AltaVo.Services
                     string type = S(r.GetValue(1)) ?? "";
                     if (type != "销售单" && type != "销售退货单" && type != "进货单" && type != "进货退货单")
                     {
-                        int n;
-                        skippedByType[type] = skippedByType.TryGetValue(type, out n) ? n + 1 : 1;
+                        int count;
+                        skippedByType[type] = skippedByType.TryGetValue(type, out count) ? count + 1 : 1;
                         continue;
                     }
                     list.Add(new DocRow
@@ -737,25 +737,25 @@ namespace AltaVo.Services
                 if (!productById.TryGetValue(inv.ProductId, out p) || !whCodes.TryGetValue(inv.WarehouseId, out whCode))
                     continue;
                 n++;
-                string x = n.ToString();
+                string suffix = n.ToString();
                 // Each row declares its own @ipN/@iwN. A name cannot be declared twice in one
                 // batch, so a shared name would fail.
-                sb.Append("DECLARE @ip").Append(x).Append(" INT, @iw").Append(x).Append(" INT;").Append(nl);
-                sb.Append("SELECT @ip").Append(x).Append(" = ProductID FROM Product WHERE ProductCode = ").Append(Q(p.NewCode)).Append(";").Append(nl);
-                sb.Append("SELECT @iw").Append(x).Append(" = WarehouseID FROM Warehouse WHERE WarehouseCode = ").Append(Q(whCode)).Append(";").Append(nl);
-                sb.Append("IF @ip").Append(x).Append(" IS NOT NULL AND @iw").Append(x).Append(" IS NOT NULL").Append(nl);
+                sb.Append("DECLARE @ip").Append(suffix).Append(" INT, @iw").Append(suffix).Append(" INT;").Append(nl);
+                sb.Append("SELECT @ip").Append(suffix).Append(" = ProductID FROM Product WHERE ProductCode = ").Append(Q(p.NewCode)).Append(";").Append(nl);
+                sb.Append("SELECT @iw").Append(suffix).Append(" = WarehouseID FROM Warehouse WHERE WarehouseCode = ").Append(Q(whCode)).Append(";").Append(nl);
+                sb.Append("IF @ip").Append(suffix).Append(" IS NOT NULL AND @iw").Append(suffix).Append(" IS NOT NULL").Append(nl);
                 sb.Append("BEGIN").Append(nl);
-                sb.Append("    IF EXISTS (SELECT 1 FROM Inventory WHERE ProductID = @ip").Append(x).Append(" AND WarehouseID = @iw").Append(x).Append(")").Append(nl);
+                sb.Append("    IF EXISTS (SELECT 1 FROM Inventory WHERE ProductID = @ip").Append(suffix).Append(" AND WarehouseID = @iw").Append(suffix).Append(")").Append(nl);
                 // If the row already exists, the quantity is overwritten, not added to. Running
                 // the script again gives the same stock.
-                sb.Append("        UPDATE Inventory SET Quantity = ").Append(Num(inv.Qty)).Append(" WHERE ProductID = @ip").Append(x).Append(" AND WarehouseID = @iw").Append(x).Append(";").Append(nl);
+                sb.Append("        UPDATE Inventory SET Quantity = ").Append(Num(inv.Qty)).Append(" WHERE ProductID = @ip").Append(suffix).Append(" AND WarehouseID = @iw").Append(suffix).Append(";").Append(nl);
                 sb.Append("    ELSE").Append(nl);
-                sb.Append("        INSERT INTO Inventory (ProductID, WarehouseID, Quantity, UnitID, LocationID, Status) VALUES (@ip").Append(x).Append(", @iw").Append(x).Append(", ").Append(Num(inv.Qty)).Append(", 0, 0, 1);").Append(nl);
+                sb.Append("        INSERT INTO Inventory (ProductID, WarehouseID, Quantity, UnitID, LocationID, Status) VALUES (@ip").Append(suffix).Append(", @iw").Append(suffix).Append(", ").Append(Num(inv.Qty)).Append(", 0, 0, 1);").Append(nl);
                 // Only one flow row with FlowType 0 is kept per product and warehouse. Without
                 // this check, every re-run would add another opening flow.
-                sb.Append("    IF NOT EXISTS (SELECT 1 FROM InventoryFlow WHERE ProductID = @ip").Append(x).Append(" AND WarehouseID = @iw").Append(x).Append(" AND FlowType = 0)").Append(nl);
+                sb.Append("    IF NOT EXISTS (SELECT 1 FROM InventoryFlow WHERE ProductID = @ip").Append(suffix).Append(" AND WarehouseID = @iw").Append(suffix).Append(" AND FlowType = 0)").Append(nl);
                 sb.Append("        INSERT INTO InventoryFlow (ProductID, WarehouseID, FlowType, BillNo, Quantity, CostPrice, Amount, FlowDate)")
-                  .Append(" VALUES (@ip").Append(x).Append(", @iw").Append(x).Append(", 0, N'期初库存', ")
+                  .Append(" VALUES (@ip").Append(suffix).Append(", @iw").Append(suffix).Append(", 0, N'期初库存', ")
                   .Append(Num(inv.Qty)).Append(", ").Append(Num(p.Purchase)).Append(", ").Append(Num(inv.Qty * p.Purchase)).Append(", GETDATE());").Append(nl);
                 sb.Append("END").Append(nl);
                 result.InventoryRows++;

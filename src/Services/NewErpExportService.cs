@@ -21,7 +21,7 @@ namespace AltaVo.Services
         {
             public int Products, Customers, Suppliers, Accounts, Warehouses, Employees, Units;
             public int Documents, DetailLines, InventoryRows, SkippedDocuments;
-            public readonly System.Collections.Generic.List<string> Files = new System.Collections.Generic.List<string>();
+            public readonly List<string> Files = new List<string>();
             public string FilePath;
         }
 
@@ -87,7 +87,7 @@ namespace AltaVo.Services
         #region 入口
 
         // 导出 NEWERP SQL 脚本到文件（不连接目标数据库），默认使用 DatabaseService.ConnectionString。
-        public static NewErpExportService.ExportResult Export(string filePath, bool includeArchives = true, bool includeDocs = true)
+        public static ExportResult Export(string filePath, bool includeArchives = true, bool includeDocs = true)
         {
             return Export(filePath, DatabaseService.ConnectionString, includeArchives, includeDocs);
         }
@@ -97,9 +97,9 @@ namespace AltaVo.Services
         /// written when includeArchives is set, so the document files always start after it in the
         /// script list.
         /// </summary>
-        internal static NewErpExportService.ExportResult Export(string filePath, string connectionString, bool includeArchives = true, bool includeDocs = true)
+        internal static ExportResult Export(string filePath, string connectionString, bool includeArchives = true, bool includeDocs = true)
         {
-            var result = new NewErpExportService.ExportResult { FilePath = filePath };
+            var result = new ExportResult { FilePath = filePath };
             var scripts = BuildAllScripts(connectionString, result, includeArchives, includeDocs);
             // When both flags are false, BuildAllScripts returns nothing, and the call fails here
             // before any file is touched.
@@ -134,9 +134,9 @@ namespace AltaVo.Services
         }
 
         // 直接连接目标 SQL Server，按 GO 拆分批次依次执行迁移脚本。
-        public static NewErpExportService.ExportResult MigrateToSqlServer(string sqlServerConnStr, Action<int, int> progress, bool includeArchives = true, bool includeDocs = true)
+        public static ExportResult MigrateToSqlServer(string sqlServerConnStr, Action<int, int> progress, bool includeArchives = true, bool includeDocs = true)
         {
-            var result = new NewErpExportService.ExportResult();
+            var result = new ExportResult();
             // This always reads from the program's own database, unlike Export, which accepts a
             // connection string.
             var scripts = BuildAllScripts(DatabaseService.ConnectionString, result, includeArchives, includeDocs);

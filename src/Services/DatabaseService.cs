@@ -350,11 +350,11 @@ namespace AltaVo.Services
             bool legacyDataOnly = !existing.Contains("price_retail")
                 && existing.Contains("price_sale");
 
-            foreach (var key in expected)
+            foreach (var column in expected)
             {
-                if (!existing.Contains(key.Key))
+                if (!existing.Contains(column.Key))
                 {
-                    using (var cmd = new SQLiteCommand($"ALTER TABLE products ADD COLUMN {key.Key} {key.Value}", conn))
+                    using (var cmd = new SQLiteCommand($"ALTER TABLE products ADD COLUMN {column.Key} {column.Value}", conn))
                         cmd.ExecuteNonQuery();
                 }
             }

@@ -40,8 +40,7 @@ namespace AltaVo.Services
         public static List<ReportRow> QuerySummary(string from, string to, string keyword)
         {
             List<FlowLine> lines = LoadLines();
-            var beginIn = new Dictionary<long, double>();
-            var beginOut = new Dictionary<long, double>();
+            var beginBalances = new Dictionary<long, double>();
             var periodIn = new Dictionary<long, double>();
             var periodOut = new Dictionary<long, double>();
             var result = new Dictionary<long, ReportRow>();
@@ -52,7 +51,7 @@ namespace AltaVo.Services
                 withLines.Add(line.ProductId);
                 if (IsBefore(line.Date, from))
                 {
-                    AddTo(beginIn, line.ProductId, line.InQuantity - line.OutQuantity);
+                    AddTo(beginBalances, line.ProductId, line.InQuantity - line.OutQuantity);
                 }
                 else if (!IsAfter(line.Date, to))
                 {
@@ -73,7 +72,7 @@ namespace AltaVo.Services
                     continue;
                 }
                 double begin;
-                beginIn.TryGetValue(line.ProductId, out begin);
+                beginBalances.TryGetValue(line.ProductId, out begin);
                 double periodInQty;
                 periodIn.TryGetValue(line.ProductId, out periodInQty);
                 double periodOutQty;

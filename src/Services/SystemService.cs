@@ -241,7 +241,6 @@ namespace AltaVo.Services
             using (SQLiteConnection conn = DatabaseService.CreateConnection())
             using (SQLiteTransaction tx = conn.BeginTransaction())
             {
-                bool keepAll = keepDocuments;
                 // 保留单据则单据要引用商品（数量/金额），商品必须一并保留
                 if (keepDocuments)
                 {
@@ -265,7 +264,7 @@ namespace AltaVo.Services
                     Execute(conn, tx, "DELETE FROM products");
                 }
                 // 往来单位
-                if (!keepAll)
+                if (!keepDocuments)
                 {
                     Execute(conn, tx, "DELETE FROM units");
                     Execute(conn, tx, "DELETE FROM customers");
@@ -302,7 +301,7 @@ namespace AltaVo.Services
                 "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=@name", conn))
             {
                 cmd.Parameters.AddWithValue("@name", table);
-                return Convert.ToInt64(cmd.ExecuteScalar()) > 0L;
+                return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
             }
         }
 

@@ -32,8 +32,8 @@ namespace AltaVo.Services
             // Every trade kind other than Purchase, including Profit, reads sales and sales
             // returns.
             bool purchase = kind == TradeReportKind.Purchase;
-            string docATypeFixed = kind == TradeReportKind.Purchase ? PurchaseDocType : SaleDocType;
-            string docBTypeFixed = purchase ? PurchaseReturnDocType : SaleReturnDocType;
+            string docType = kind == TradeReportKind.Purchase ? PurchaseDocType : SaleDocType;
+            string returnDocType = purchase ? PurchaseReturnDocType : SaleReturnDocType;
 
             bool profit = kind == TradeReportKind.Profit;
             var list = new List<ReportRow>();
@@ -58,8 +58,8 @@ namespace AltaVo.Services
             using (var conn = DatabaseService.CreateConnection())
             using (var cmd = new SQLiteCommand(sql, conn))
             {
-                cmd.Parameters.AddWithValue("@typeA", docATypeFixed);
-                cmd.Parameters.AddWithValue("@typeB", docBTypeFixed);
+                cmd.Parameters.AddWithValue("@typeA", docType);
+                cmd.Parameters.AddWithValue("@typeB", returnDocType);
                 // A null bound becomes an empty string. An empty "to" matches no rows, and an
                 // empty "from" sets no lower limit.
                 cmd.Parameters.AddWithValue("@from", from ?? "");
@@ -73,7 +73,7 @@ namespace AltaVo.Services
                     while (reader.Read())
                     {
                         // 进货退货 / 销售退货 → 负数；进货 / 销售 → 正数
-                        bool isReturn = string.Equals(Read(reader, 2), docBTypeFixed, System.StringComparison.Ordinal);
+                        bool isReturn = string.Equals(Read(reader, 2), returnDocType, System.StringComparison.Ordinal);
                         double sign = isReturn ? -1d : 1d;
                         double quantity = ReadDouble(reader, 8);
                         double rowAmount = ReadDouble(reader, 10);

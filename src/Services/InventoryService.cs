@@ -11,10 +11,10 @@ namespace AltaVo.Services
         /// <summary>取某仓库下所有商品的数量，key=商品id，value=数量。</summary>
         public static Dictionary<long, double> GetQuantities(long? warehouseId)
         {
-            var dict = new Dictionary<long, double>();
+            var quantities = new Dictionary<long, double>();
             // When no warehouse is selected the result is empty, not a total across all
             // warehouses.
-            if (!warehouseId.HasValue) return dict;
+            if (!warehouseId.HasValue) return quantities;
             const string sql = "SELECT product_id, IFNULL(quantity,0) FROM inventory WHERE warehouse_id=@warehouse";
             using (var conn = DatabaseService.CreateConnection())
             using (var cmd = new SQLiteCommand(sql, conn))
@@ -28,19 +28,19 @@ namespace AltaVo.Services
                         // The dictionary indexer overwrites earlier entries, so if several rows
                         // share a product in this warehouse, the last one read wins rather than
                         // being summed.
-                        dict[reader.GetInt64(0)] = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
+                        quantities[reader.GetInt64(0)] = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
                     }
                 }
             }
-            return dict;
+            return quantities;
         }
 
         /// <summary>取某商品在各仓库下的数量，key=仓库id，value=数量。</summary>
         public static Dictionary<long, double> GetQuantitiesOfProduct(long productId)
         {
-            var dict = new Dictionary<long, double>();
+            var quantities = new Dictionary<long, double>();
             // Ids of zero or below return an empty map without querying.
-            if (productId <= 0) return dict;
+            if (productId <= 0) return quantities;
             const string sql = "SELECT warehouse_id, IFNULL(quantity,0) FROM inventory WHERE product_id=@product";
             using (var conn = DatabaseService.CreateConnection())
             using (var cmd = new SQLiteCommand(sql, conn))
@@ -51,11 +51,11 @@ namespace AltaVo.Services
                     while (reader.Read())
                     {
                         if (reader.IsDBNull(0)) continue;
-                        dict[reader.GetInt64(0)] = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
+                        quantities[reader.GetInt64(0)] = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
                     }
                 }
             }
-            return dict;
+            return quantities;
         }
 
         /// <summary>把某商品在某仓库下设为指定数量（用于初始化库存）；原无记录且数量为 0 时不新增。</summary>

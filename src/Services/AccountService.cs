@@ -138,12 +138,12 @@ namespace AltaVo.Services
             using (var conn = DatabaseService.CreateConnection())
             using (var tran = conn.BeginTransaction())
             {
-                foreach (var a in accounts)
+                foreach (var account in accounts)
                 {
-                    if (string.IsNullOrWhiteSpace(a.Code)) a.Code = BuildCode(++next);
+                    if (string.IsNullOrWhiteSpace(account.Code)) account.Code = BuildCode(++next);
                     using (var cmd = new SQLiteCommand(sql, conn, tran))
                     {
-                        AddParameters(cmd, a);
+                        AddParameters(cmd, account);
                         cmd.ExecuteNonQuery();
                     }
                 }

@@ -13,11 +13,11 @@ namespace AltaVo.Services
         /// <summary>把参数规整成 收入/支出 两个口径。</summary>
         public static string NormalizeType(string text)
         {
-            string v = (text ?? string.Empty).Trim();
+            string value = (text ?? string.Empty).Trim();
             // Any text containing 支, 付 or 出 is treated as expense. Everything else, including
             // null, empty or unrecognised text, falls back to income: "付款" gives 支出 and "收款" gives
             // 收入.
-            return (v.Contains("支") || v.Contains("付") || v.Contains("出")) ? "支出" : "收入";
+            return (value.Contains("支") || value.Contains("付") || value.Contains("出")) ? "支出" : "收入";
         }
 
         public static List<IncomeExpenseItem> Query(string keyword, string type)

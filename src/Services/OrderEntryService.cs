@@ -204,7 +204,7 @@ namespace AltaVo.Services
         private static string ReadString(SQLiteDataReader reader, int index)
         {
             // A NULL column is read as a null string, not an empty one.
-            return reader.IsDBNull(index) ? (string)null : reader.GetString(index);
+            return reader.IsDBNull(index) ? null : reader.GetString(index);
         }
 
         private static double ReadDouble(SQLiteDataReader reader, int index)

@@ -291,8 +291,8 @@ namespace AltaVo.Models
         {
             // The handler is copied to a local first so that a subscriber detaching on another
             // thread between the null check and the call cannot cause a null invocation.
-            var h = PropertyChanged;
-            if (h != null) h(this, new PropertyChangedEventArgs(name));
+            var handler = PropertyChanged;
+            if (handler != null) handler(this, new PropertyChangedEventArgs(name));
         }
     }
 
@@ -340,7 +340,7 @@ namespace AltaVo.Models
             double total = 0d;
             if (Items != null)
             {
-                foreach (var it in Items) total += it.Amount;
+                foreach (var item in Items) total += item.Amount;
             }
             // The sum is rounded once at the end, not per line, so floating-point drift from many
             // lines is cut to two decimals. For example, 0.1 + 0.2 stores 0.30000000000000004,

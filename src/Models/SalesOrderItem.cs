@@ -177,9 +177,9 @@ namespace AltaVo.Models
                 // Zero or a negative value becomes 1. The converters return 0 for blank or
                 // unparsable text, so clearing the cell removes the discount instead of zeroing
                 // the line.
-                double v = value > 0 ? value : 1;
-                if (_discount.Equals(v)) return;
-                _discount = v;
+                double discount = value > 0 ? value : 1;
+                if (_discount.Equals(discount)) return;
+                _discount = discount;
                 OnPropertyChanged(nameof(Discount));
                 OnPropertyChanged(nameof(DiscountedPrice));
                 OnPropertyChanged(nameof(DiscountedAmount));
@@ -216,10 +216,10 @@ namespace AltaVo.Models
                 {
                     // Example: amount 10 with quantity 3 gives price 3.3333. Amount then reads
                     // back 3 × 3.3333 = 9.9999, rounded to 10.00.
-                    double unit = Math.Round(amount / _quantity, 4);
+                    double price = Math.Round(amount / _quantity, 4);
                     // If the solved price is unchanged, nothing is raised, not even for Amount.
-                    if (_price.Equals(unit)) return;
-                    _price = unit;
+                    if (_price.Equals(price)) return;
+                    _price = price;
                     OnPropertyChanged(nameof(Price));
                 }
                 OnPropertyChanged(nameof(Amount));

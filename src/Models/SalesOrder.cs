@@ -9,14 +9,14 @@ namespace AltaVo.Models
     /// </summary>
     public class SalesOrder
     {
-        public const string DocType = "销售单";
+        public const string SaleDocType = "销售单";
         /// <summary>
         /// Return prefixes extend their base prefix (XST begins with XS, JHT with JH). Any matching
         /// of codes by prefix must test the longer prefix first.
         /// </summary>
-        public const string CodePrefix = "XS";
-        public const string ReturnDocType = "销售退货单";
-        public const string ReturnCodePrefix = "XST";
+        public const string SaleCodePrefix = "XS";
+        public const string SaleReturnDocType = "销售退货单";
+        public const string SaleReturnCodePrefix = "XST";
         public const string PurchaseDocType = "进货单";
         public const string PurchaseCodePrefix = "JH";
         public const string PurchaseReturnDocType = "进货退货单";
@@ -57,14 +57,14 @@ namespace AltaVo.Models
         {
             switch (kind)
             {
-                case SalesDocKind.SaleReturn: return ReturnDocType;
+                case SalesDocKind.SaleReturn: return SaleReturnDocType;
                 case SalesDocKind.Purchase: return PurchaseDocType;
                 case SalesDocKind.PurchaseReturn: return PurchaseReturnDocType;
                 case SalesDocKind.Stocktaking: return StocktakingDocType;
                 case SalesDocKind.Transfer: return TransferDocType;
                 case SalesDocKind.OtherIn: return OtherInDocType;
                 case SalesDocKind.OtherOut: return OtherOutDocType;
-                default: return DocType;
+                default: return SaleDocType;
             }
         }
 
@@ -75,14 +75,14 @@ namespace AltaVo.Models
         {
             switch (kind)
             {
-                case SalesDocKind.SaleReturn: return ReturnCodePrefix;
+                case SalesDocKind.SaleReturn: return SaleReturnCodePrefix;
                 case SalesDocKind.Purchase: return PurchaseCodePrefix;
                 case SalesDocKind.PurchaseReturn: return PurchaseReturnCodePrefix;
                 case SalesDocKind.Stocktaking: return StocktakingCodePrefix;
                 case SalesDocKind.Transfer: return TransferCodePrefix;
                 case SalesDocKind.OtherIn: return OtherInCodePrefix;
                 case SalesDocKind.OtherOut: return OtherOutCodePrefix;
-                default: return CodePrefix;
+                default: return SaleCodePrefix;
             }
         }
 

@@ -122,7 +122,7 @@ namespace AltaVo.Views.Tools
 
             var result = MessageBox.Show(
                 "确定要删除币种「" + currency.Code + " " + currency.Name + "」吗？",
-                "删除确认", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                "删除确认", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (result != MessageBoxResult.OK) return;
 
             _currencies.Remove(currency);
@@ -166,7 +166,7 @@ namespace AltaVo.Views.Tools
         {
             var result = MessageBox.Show(
                 "确定要恢复成默认汇率吗？（会覆盖当前表格内容）",
-                "恢复默认", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                "恢复默认", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (result != MessageBoxResult.OK) return;
 
             _currencies.Clear();
@@ -366,7 +366,7 @@ namespace AltaVo.Views.Tools
 
         private void Warn(string message)
         {
-            MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         #region 表格排序（真正跟着数据行走）

@@ -90,7 +90,7 @@ namespace AltaVo.Views.Tools
             if (string.IsNullOrEmpty(Editor.Text)) return;
 
             var result = MessageBox.Show("确定要清空全部内容吗？（清空后请点「保存」才会写盘）",
-                "清空确认", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                "清空确认", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (result != MessageBoxResult.OK) return;
 
             Editor.Clear();

@@ -120,9 +120,9 @@ namespace AltaVo.Views.Tools
             // ValueBox.Text afterwards triggers one more recalculation with the carried-over
             // value, so the result is read before the swap.
             string resultText = ResultBox.Text;
-            int swap = FromCombo.SelectedIndex;
+            int fromIndex = FromCombo.SelectedIndex;
             FromCombo.SelectedIndex = ToCombo.SelectedIndex;
-            ToCombo.SelectedIndex = swap;
+            ToCombo.SelectedIndex = fromIndex;
 
             // Carry the converted value over as the new input.
             if (double.TryParse(resultText, out double converted))
@@ -337,41 +337,41 @@ namespace AltaVo.Views.Tools
         {
             // The column's SortMemberPath names a UnitResult property. An unknown path compares
             // equal, so the order is left unchanged.
-            PropertyInfo prop = typeof(UnitResult).GetProperty(path);
-            if (prop == null)
+            PropertyInfo property = typeof(UnitResult).GetProperty(path);
+            if (property == null)
             {
                 return 0;
             }
 
-            object ax = prop.GetValue(a);
-            object bx = prop.GetValue(b);
+            object left = property.GetValue(a);
+            object right = property.GetValue(b);
 
             // strings
-            if (ax is string as_)
+            if (left is string leftText)
             {
                 // The value column holds formatted numbers ("1,234.5"): when both sides read as
                 // numbers they compare as numbers, so 2 sorts before 10.
-                if (double.TryParse(as_, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double an)
-                    && double.TryParse((string)bx, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double bn))
+                if (double.TryParse(leftText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double leftNumber)
+                    && double.TryParse((string)right, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double rightNumber))
                 {
-                    return an.CompareTo(bn);
+                    return leftNumber.CompareTo(rightNumber);
                 }
-                // Both values come from the same property, so bx has the same type as ax.
-                return string.Compare(as_, (string)bx, StringComparison.CurrentCulture);
+                // Both values come from the same property, so right has the same type as left.
+                return string.Compare(leftText, (string)right, StringComparison.CurrentCulture);
             }
 
             // numbers
-            if (ax is byte || ax is sbyte || ax is short || ax is ushort ||
-                ax is int || ax is uint || ax is long || ax is ulong ||
-                ax is float || ax is double || ax is decimal)
+            if (left is byte || left is sbyte || left is short || left is ushort ||
+                left is int || left is uint || left is long || left is ulong ||
+                left is float || left is double || left is decimal)
             {
-                return System.Convert.ToDouble(ax).CompareTo(System.Convert.ToDouble(bx));
+                return System.Convert.ToDouble(left).CompareTo(System.Convert.ToDouble(right));
             }
 
             // fall back to text compare
             return string.Compare(
-                System.Convert.ToString(ax),
-                System.Convert.ToString(bx),
+                System.Convert.ToString(left),
+                System.Convert.ToString(right),
                 StringComparison.CurrentCulture);
         }
 

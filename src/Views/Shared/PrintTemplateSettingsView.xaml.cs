@@ -25,7 +25,7 @@ namespace AltaVo.Views.Shared
 
         private PrintTemplate _template;
         private PrintData _previewData;
-        private string _styleName = "基本样式"; // 当前正在编辑的样式名称
+        private string _styleName = PrintTemplateService.DefaultStyleName; // 当前正在编辑的样式名称
         private string _pendingStyle;   // 切换单据时想定位到的样式名称
         private bool _loading = true;
         private bool _styleLoading;     // 正在刷新样式下拉框（抑制其 SelectionChanged）
@@ -135,7 +135,7 @@ namespace AltaVo.Views.Shared
         private void ApplyPaperPreset()
         {
             string size = PaperCombo.SelectedItem as string;
-            bool custom = string.Equals(size, "自定义", StringComparison.Ordinal);
+            bool custom = string.Equals(size, PrintTemplateService.CustomPaperSize, StringComparison.Ordinal);
 
             PaperWidthBox.IsReadOnly = !custom;
             PaperHeightBox.IsReadOnly = !custom;
@@ -235,7 +235,7 @@ namespace AltaVo.Views.Shared
             PrintTemplateService.PaperBaseSizeMm(_template, out double paperWidth, out double paperHeight);
             PaperWidthBox.Text = paperWidth.ToString("0.#");
             PaperHeightBox.Text = paperHeight.ToString("0.#");
-            bool customPaper = string.Equals(_template.Paper.Size, "自定义", StringComparison.Ordinal);
+            bool customPaper = string.Equals(_template.Paper.Size, PrintTemplateService.CustomPaperSize, StringComparison.Ordinal);
             PaperWidthBox.IsReadOnly = !customPaper;
             PaperHeightBox.IsReadOnly = !customPaper;
 
@@ -424,7 +424,7 @@ namespace AltaVo.Views.Shared
             if (string.IsNullOrEmpty(name)) return;
 
             // The comparison is ordinal, so only this exact name is protected.
-            if (string.Equals(name, "基本样式", StringComparison.Ordinal))
+            if (string.Equals(name, PrintTemplateService.DefaultStyleName, StringComparison.Ordinal))
             {
                 System.Windows.MessageBox.Show("「基本样式」不能删除，可用「恢复默认」重置其排版。", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 return;

@@ -54,22 +54,21 @@ namespace AltaVo.Views.Orders
 			}
 			string field = (FieldBox.SelectedItem as ComboBoxItem)?.Content as string;
 			string search = SearchBox.Text;
-			DateTime? selectedDate = DateFromBox.SelectedDate;
-			string from = ((!selectedDate.HasValue) ? null : selectedDate.GetValueOrDefault().ToString("yyyy-MM-dd"));
-			selectedDate = DateToBox.SelectedDate;
-			List<OrderEntry> list = OrderEntryService.Query(field, search, from, (!selectedDate.HasValue) ? null : selectedDate.GetValueOrDefault().ToString("yyyy-MM-dd"));
+			string from = DateFromBox.SelectedDate?.ToString("yyyy-MM-dd");
+			string to = DateToBox.SelectedDate?.ToString("yyyy-MM-dd");
+			List<OrderEntry> list = OrderEntryService.Query(field, search, from, to);
 			for (int i = 0; i < list.Count; i++)
 			{
 				list[i].Index = i + 1;
 			}
 			Grid.ItemsSource = list;
 			_rows = list;
-			double num = 0.0;
+			double total = 0.0;
 			foreach (OrderEntry item in list)
 			{
-				num += item.Total;
+				total += item.Total;
 			}
-			StatusText.Text = "共 " + list.Count + " 条记录\u3000总价合计：" + num.ToString("N2");
+			StatusText.Text = "共 " + list.Count + " 条记录\u3000总价合计：" + total.ToString("N2");
 		}
 
 		private void Add_Click(object sender, RoutedEventArgs e)
@@ -128,8 +127,7 @@ namespace AltaVo.Views.Orders
 		private void LoadQuickDates()
 		{
 			_applyingQuickDate = true;
-			string[] quickDateOptions = QuickDateOptions;
-			foreach (string content in quickDateOptions)
+			foreach (string content in QuickDateOptions)
 			{
 				QuickDateCombo.Items.Add(new ComboBoxItem
 				{
@@ -165,8 +163,8 @@ namespace AltaVo.Views.Orders
 				break;
 			case 3:
 			{
-				int num = (today.Month - 1) / 3;
-				from = new DateTime(today.Year, num * 3 + 1, 1);
+				int quarter = (today.Month - 1) / 3;
+				from = new DateTime(today.Year, quarter * 3 + 1, 1);
 				to = from.AddMonths(3).AddDays(-1.0);
 				break;
 			}
@@ -218,23 +216,23 @@ namespace AltaVo.Views.Orders
 				Warn("当前列表没有可导出的记录。");
 				return;
 			}
-			SaveFileDialog saveFileDialog = new SaveFileDialog
+			SaveFileDialog dialog = new SaveFileDialog
 			{
 				Title = "导出订单录入",
 				Filter = "Excel 工作簿 (*.xlsx)|*.xlsx",
 				FileName = "订单录入_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx"
 			};
-			if (saveFileDialog.ShowDialog(Window.GetWindow(this)) != true)
+			if (dialog.ShowDialog(Window.GetWindow(this)) != true)
 			{
 				return;
 			}
 			try
 			{
-				List<object[]> list2 = new List<object[]>(list.Count);
+				List<object[]> rows = new List<object[]>(list.Count);
 				for (int i = 0; i < list.Count; i++)
 				{
 					OrderEntry orderEntry = list[i];
-					list2.Add(new object[13]
+					rows.Add(new object[13]
 					{
 						(double)(i + 1),
 						orderEntry.MaterialCode,
@@ -251,8 +249,8 @@ namespace AltaVo.Views.Orders
 						orderEntry.Remark2
 					});
 				}
-				XlsxService.Write(saveFileDialog.FileName, "订单录入", Headers, list2);
-				MessageBox.Show("已导出 " + list.Count + " 条记录到：\n" + saveFileDialog.FileName, "导出完成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				XlsxService.Write(dialog.FileName, "订单录入", Headers, rows);
+				MessageBox.Show("已导出 " + list.Count + " 条记录到：\n" + dialog.FileName, "导出完成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 			}
 			catch (Exception ex)
 			{
@@ -262,19 +260,19 @@ namespace AltaVo.Views.Orders
 
 		private void Import_Click(object sender, RoutedEventArgs e)
 		{
-			ExcelImportWindow excelImportWindow = new ExcelImportWindow("导入订单录入", "订单录入", "订单录入导入模板.xlsx", Headers, "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。")
+			ExcelImportWindow dialog = new ExcelImportWindow("导入订单录入", "订单录入", "订单录入导入模板.xlsx", Headers, "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。")
 			{
 				Owner = Window.GetWindow(this)
 			};
-			if (excelImportWindow.ShowDialog() != true || string.IsNullOrEmpty(excelImportWindow.SelectedFile))
+			if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.SelectedFile))
 			{
 				return;
 			}
 			List<string[]> rows;
-			string text;
+			string message;
 			try
 			{
-				rows = XlsxService.Read(excelImportWindow.SelectedFile);
+				rows = XlsxService.Read(dialog.SelectedFile);
 			}
 			catch (Exception ex)
 			{
@@ -283,15 +281,15 @@ namespace AltaVo.Views.Orders
 			}
 			try
 			{
-				text = ImportRows(rows);
+				message = ImportRows(rows);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				MessageBox.Show("写入数据库失败：" + ex2.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show("写入数据库失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
 				return;
 			}
 			Reset_Click(sender, e);
-			MessageBox.Show(text, "导入结果", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+			MessageBox.Show(message, "导入结果", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 		}
 
 		private static string ImportRows(List<string[]> rows)
@@ -300,77 +298,76 @@ namespace AltaVo.Views.Orders
 			{
 				return "文件里没有数据行。\n\n第 1 行应为表头，从第 2 行起是订单数据。";
 			}
-			Dictionary<string, int> dictionary = MapColumns(rows[0]);
-			string[] requiredHeaders = RequiredHeaders;
-			foreach (string key in requiredHeaders)
+			Dictionary<string, int> columns = MapColumns(rows[0]);
+			foreach (string header in RequiredHeaders)
 			{
-				if (!dictionary.ContainsKey(key))
+				if (!columns.ContainsKey(header))
 				{
-					return "表头缺少「" + key + "」列。\n\n需要的列（顺序不限）：\n" + string.Join("、", Headers);
+					return "表头缺少「" + header + "」列。\n\n需要的列（顺序不限）：\n" + string.Join("、", Headers);
 				}
 			}
 			List<OrderEntry> list = new List<OrderEntry>();
-			int num = 0;
-			for (int j = 1; j < rows.Count; j++)
+			int skipped = 0;
+			for (int i = 1; i < rows.Count; i++)
 			{
-				string[] row = rows[j];
+				string[] row = rows[i];
 				if (IsBlank(row))
 				{
 					continue;
 				}
-				string text = Cell(row, dictionary, "物料编码");
-				if (string.IsNullOrEmpty(text))
+				string materialCode = Cell(row, columns, "物料编码");
+				if (string.IsNullOrEmpty(materialCode))
 				{
-					num++;
+					skipped++;
 					continue;
 				}
-				double num2 = Number(row, dictionary, "采购数量");
-				double num3 = Number(row, dictionary, "单价");
-				double num4 = Number(row, dictionary, "总价");
-				if (Cell(row, dictionary, "总价") == null)
+				double quantity = Number(row, columns, "采购数量");
+				double price = Number(row, columns, "单价");
+				double total = Number(row, columns, "总价");
+				if (Cell(row, columns, "总价") == null)
 				{
-					num4 = Math.Round(num2 * num3, 2);
+					total = Math.Round(quantity * price, 2);
 				}
 				list.Add(new OrderEntry
 				{
-					MaterialCode = text,
-					QuoteCode = Cell(row, dictionary, "报价书编码"),
-					MaterialDesc = Cell(row, dictionary, "物料描述"),
-					QuoteStartDate = DateText(Cell(row, dictionary, "报价开始时间")),
-					Unit = Cell(row, dictionary, "计量单位"),
-					Quantity = num2,
-					Price = num3,
-					Total = num4,
-					Applicant = Cell(row, dictionary, "计划申报人"),
-					Department = Cell(row, dictionary, "计划申报部门"),
-					Remark = Cell(row, dictionary, "备注1"),
-					Remark2 = Cell(row, dictionary, "备注2")
+					MaterialCode = materialCode,
+					QuoteCode = Cell(row, columns, "报价书编码"),
+					MaterialDesc = Cell(row, columns, "物料描述"),
+					QuoteStartDate = DateText(Cell(row, columns, "报价开始时间")),
+					Unit = Cell(row, columns, "计量单位"),
+					Quantity = quantity,
+					Price = price,
+					Total = total,
+					Applicant = Cell(row, columns, "计划申报人"),
+					Department = Cell(row, columns, "计划申报部门"),
+					Remark = Cell(row, columns, "备注1"),
+					Remark2 = Cell(row, columns, "备注2")
 				});
 			}
 			if (list.Count > 0)
 			{
 				OrderEntryService.InsertMany(list);
 			}
-			string text2 = "成功导入 " + list.Count + " 条记录。";
-			if (num > 0)
+			string message = "成功导入 " + list.Count + " 条记录。";
+			if (skipped > 0)
 			{
-				text2 = text2 + "\n跳过 " + num + " 行：物料编码为空。";
+				message = message + "\n跳过 " + skipped + " 行：物料编码为空。";
 			}
-			return text2;
+			return message;
 		}
 
 		private static Dictionary<string, int> MapColumns(string[] headerRow)
 		{
-			Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+			Dictionary<string, int> columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 			for (int i = 0; i < headerRow.Length; i++)
 			{
-				string text = (headerRow[i] ?? string.Empty).Trim();
-				if (text.Length > 0 && !dictionary.ContainsKey(text))
+				string header = (headerRow[i] ?? string.Empty).Trim();
+				if (header.Length > 0 && !columns.ContainsKey(header))
 				{
-					dictionary[text] = i;
+					columns[header] = i;
 				}
 			}
-			return dictionary;
+			return columns;
 		}
 
 		private static string Cell(string[] row, Dictionary<string, int> columns, string header)
@@ -409,12 +406,11 @@ namespace AltaVo.Views.Orders
 			{
 				return result.ToString("yyyy-MM-dd");
 			}
-			if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var result2) && result2 > 0.0)
+			if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var serial) && serial > 0.0)
 			{
 				try
 				{
-					DateTime dateTime = DateTime.FromOADate(result2);
-					return dateTime.ToString("yyyy-MM-dd");
+					return DateTime.FromOADate(serial).ToString("yyyy-MM-dd");
 				}
 				catch (ArgumentException)
 				{
@@ -429,8 +425,7 @@ namespace AltaVo.Views.Orders
 			{
 				return true;
 			}
-			string[] array = row;
-			foreach (string value in array)
+			foreach (string value in row)
 			{
 				if (!string.IsNullOrWhiteSpace(value))
 				{
@@ -483,17 +478,17 @@ namespace AltaVo.Views.Orders
 			{
 				return 0;
 			}
-			object value = property.GetValue(a);
-			object value2 = property.GetValue(b);
-			if (value is string)
+			object left = property.GetValue(a);
+			object right = property.GetValue(b);
+			if (left is string)
 			{
-				return string.Compare((string)value, (string)value2, StringComparison.CurrentCulture);
+				return string.Compare((string)left, (string)right, StringComparison.CurrentCulture);
 			}
-			if (value is byte || value is sbyte || value is short || value is ushort || value is int || value is uint || value is long || value is ulong || value is float || value is double || value is decimal)
+			if (left is byte || left is sbyte || left is short || left is ushort || left is int || left is uint || left is long || left is ulong || left is float || left is double || left is decimal)
 			{
-				return Convert.ToDouble(value).CompareTo(Convert.ToDouble(value2));
+				return Convert.ToDouble(left).CompareTo(Convert.ToDouble(right));
 			}
-			return string.Compare(Convert.ToString(value), Convert.ToString(value2), StringComparison.CurrentCulture);
+			return string.Compare(Convert.ToString(left), Convert.ToString(right), StringComparison.CurrentCulture);
 		}
 	}
 }

@@ -100,7 +100,7 @@ namespace AltaVo.Views.Orders
 			{
 				Warn("请先选中要删除的记录。");
 			}
-			else if (MessageBox.Show("确定要删除物料编码「" + orderEntry.MaterialCode + "」的记录吗？", "删除确认", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) == MessageBoxResult.OK)
+			else if (MessageBox.Show("确定要删除物料编码「" + orderEntry.MaterialCode + "」的记录吗？", "删除确认", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
 			{
 				OrderEntryService.Delete(orderEntry.Id);
 				Reload();
@@ -250,11 +250,11 @@ namespace AltaVo.Views.Orders
 					});
 				}
 				XlsxService.Write(dialog.FileName, "订单录入", Headers, rows);
-				MessageBox.Show("已导出 " + list.Count + " 条记录到：\n" + dialog.FileName, "导出完成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show("已导出 " + list.Count + " 条记录到：\n" + dialog.FileName, "导出完成", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show("导出失败：" + ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show("导出失败：" + ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -276,7 +276,7 @@ namespace AltaVo.Views.Orders
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show("读取文件失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show("读取文件失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Error);
 				return;
 			}
 			try
@@ -285,11 +285,11 @@ namespace AltaVo.Views.Orders
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show("写入数据库失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show("写入数据库失败：" + ex.Message, "导入失败", MessageBoxButton.OK, MessageBoxImage.Error);
 				return;
 			}
 			Reset_Click(sender, e);
-			MessageBox.Show(message, "导入结果", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+			MessageBox.Show(message, "导入结果", MessageBoxButton.OK, MessageBoxImage.Information);
 		}
 
 		private static string ImportRows(List<string[]> rows)
@@ -445,7 +445,7 @@ namespace AltaVo.Views.Orders
 
 		private void Warn(string message)
 		{
-			MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+			MessageBox.Show(message, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
 		}
 
 		private void Grid_Sorting(object sender, DataGridSortingEventArgs e)

@@ -152,7 +152,7 @@ namespace AltaVo.Views.Orders
 				break;
 			case 1:
 			{
-				int delta = (((int)today.DayOfWeek == 0) ? 6 : ((int)(today.DayOfWeek - 1)));
+				int delta = ((today.DayOfWeek == DayOfWeek.Sunday) ? 6 : ((int)(today.DayOfWeek - 1)));
 				from = today.AddDays(-delta);
 				to = from.AddDays(6.0);
 				break;
@@ -260,7 +260,7 @@ namespace AltaVo.Views.Orders
 
 		private void Import_Click(object sender, RoutedEventArgs e)
 		{
-			ExcelImportWindow dialog = new ExcelImportWindow("导入订单录入", "订单录入", "订单录入导入模板.xlsx", Headers, "提示：表头请勿改动；「物料编码」为必填列；「序号」列导入时忽略；「总价」留空时按 采购数量 × 单价 自动计算。")
+			ExcelImportWindow dialog = new ExcelImportWindow("导入订单录入", "订单录入", "订单录入导入模板.xlsx", Headers, ImportTip)
 			{
 				Owner = Window.GetWindow(this)
 			};

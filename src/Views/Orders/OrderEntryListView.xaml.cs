@@ -1,7 +1,5 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
@@ -9,7 +7,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using AltaVo.Models;
 using AltaVo.Services;
 using AltaVo.Views.Shared;
@@ -456,7 +453,7 @@ namespace AltaVo.Views.Orders
 				return;
 			}
 			e.Handled = true;
-			ListSortDirection direction = ((!(e.Column.SortDirection == ListSortDirection.Ascending)) ? ListSortDirection.Ascending : ListSortDirection.Descending);
+			ListSortDirection direction = ((e.Column.SortDirection == ListSortDirection.Ascending) ? ListSortDirection.Descending : ListSortDirection.Ascending);
 			foreach (DataGridColumn column in Grid.Columns)
 			{
 				column.SortDirection = null;

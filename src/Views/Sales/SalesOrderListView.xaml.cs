@@ -62,7 +62,7 @@ namespace AltaVo.Views.Sales
         };
 
         /// <summary>类型框选中的是不是往来款单。</summary>
-        private bool IsMoneyDoc => TypeCombo.SelectedIndex >= 9;
+        private bool IsMoneyDoc => TypeCombo.SelectedIndex >= FirstMoneyIndex;
 
         /// <summary>类型框选中了哪种往来款单据（只读取数据时用）。</summary>
         private MoneyDocKind MoneyKind => TypeCombo.SelectedIndex switch

@@ -332,9 +332,9 @@ namespace AltaVo.Views.Sales
             if (Grid.SelectedItem is not SalesOrder order || order.IsTotal) { Warn($"请先选中要修改的{DocTitle}。"); return; }
             // The view's Kind comes from the combo, which in this branch matches the selected
             // row's type.
-            var view2 = new SalesOrderEntryView { Kind = Kind };
-            view2.LoadOrder(order);
-            UIHelper.OpenView($"修改{DocTitle} {order.Code}", view2);
+            var salesView = new SalesOrderEntryView { Kind = Kind };
+            salesView.LoadOrder(order);
+            UIHelper.OpenView($"修改{DocTitle} {order.Code}", salesView);
         }
 
         private void Delete_Click(object sender, RoutedEventArgs e)

@@ -523,7 +523,7 @@ namespace AltaVo.Views
             }
             // Items are addressed by position: 0 is "close others", 1 is "close all". This must
             // follow the order of the MenuItems in the XAML template.
-            var menu = (System.Windows.Controls.ContextMenu)((FrameworkElement)sender).ContextMenu;
+            var menu = ((FrameworkElement)sender).ContextMenu;
             ((MenuItem)menu.Items[0]).IsEnabled = canCloseOther;
             ((MenuItem)menu.Items[1]).IsEnabled = canCloseAny;
         }

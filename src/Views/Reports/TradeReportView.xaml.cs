@@ -147,8 +147,8 @@ namespace AltaVo.Views.Reports
                 case 1:
                     // The week starts on Monday, with Sunday counted as day 6. For a Wednesday the
                     // offset is 2, so the week runs from Monday to Sunday.
-                    int week = today.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)today.DayOfWeek - 1;
-                    start = today.AddDays(-week);
+                    int offset = today.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)today.DayOfWeek - 1;
+                    start = today.AddDays(-offset);
                     end = start.AddDays(6);
                     break;
                 case 2:

@@ -132,7 +132,7 @@ namespace AltaVo.Views.Employees
             }
 
             var confirm = MessageBox.Show("确定要删除员工「" + employee.Name + "」吗？", "删除确认",
-                MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (confirm != MessageBoxResult.OK)
                 return;
 

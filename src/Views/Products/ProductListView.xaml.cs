@@ -364,7 +364,7 @@ namespace AltaVo.Views.Products
             int sequence = ProductService.MaxCodeNumber(used);
             var items = new List<ImportRow>();
             int duplicates = 0;
-            int empty = 0;
+            int skippedNoName = 0;
             for (int r = 1; r < rows.Count; r++)
             {
                 string[] row = rows[r];
@@ -377,7 +377,7 @@ namespace AltaVo.Views.Products
                 string name = Cell(row, columns, "商品名称");
                 if (string.IsNullOrEmpty(name))
                 {
-                    empty++;
+                    skippedNoName++;
                     continue;
                 }
                 string code = Cell(row, columns, "商品编码");
@@ -437,9 +437,9 @@ namespace AltaVo.Views.Products
             {
                 summary += "\n跳过 " + duplicates + " 条：商品编码已存在。";
             }
-            if (empty > 0)
+            if (skippedNoName > 0)
             {
-                summary += "\n跳过 " + empty + " 行：商品名称为空。";
+                summary += "\n跳过 " + skippedNoName + " 行：商品名称为空。";
             }
             return summary;
         }
@@ -451,14 +451,14 @@ namespace AltaVo.Views.Products
         /// </summary>
         private static string ApplyOpeningStock(List<ImportRow> rows)
         {
-            var named = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+            var warehouseIdByName = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             foreach (Warehouse warehouse in WarehouseService.Query(null))
             {
                 // When two stored warehouses share a name, ignoring case, the first one returned
                 // by Query wins and later ones are never chosen.
-                if (!string.IsNullOrEmpty(warehouse.Name) && !named.ContainsKey(warehouse.Name))
+                if (!string.IsNullOrEmpty(warehouse.Name) && !warehouseIdByName.ContainsKey(warehouse.Name))
                 {
-                    named[warehouse.Name] = warehouse.Id;
+                    warehouseIdByName[warehouse.Name] = warehouse.Id;
                 }
             }
 
@@ -482,11 +482,11 @@ namespace AltaVo.Views.Products
                 // Warehouse names match case-insensitively. A name created earlier in this same
                 // loop is added to the map, so ten rows naming the same new warehouse create it
                 // only once, and the created count is 1.
-                if (!named.TryGetValue(row.OpeningWarehouse, out long warehouseId))
+                if (!warehouseIdByName.TryGetValue(row.OpeningWarehouse, out long warehouseId))
                 {
                     var warehouse = new Warehouse { Name = row.OpeningWarehouse };
                     WarehouseService.Insert(warehouse);
-                    named[row.OpeningWarehouse] = warehouse.Id;
+                    warehouseIdByName[row.OpeningWarehouse] = warehouse.Id;
                     warehouseId = warehouse.Id;
                     created++;
                 }

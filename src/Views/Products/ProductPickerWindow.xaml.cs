@@ -390,10 +390,10 @@ namespace AltaVo.Views.Products
             // is left the mode's defaults are used.
             foreach (string name in SettingsService.Get(ColumnsKey, string.Join(",", fallback)).Split(','))
             {
-                string t = name.Trim();
-                if (t.Length > 0)
+                string trimmed = name.Trim();
+                if (trimmed.Length > 0)
                 {
-                    chosen.Add(t);
+                    chosen.Add(trimmed);
                 }
             }
             return chosen.Count > 0 ? chosen : new List<string>(DefaultColumns);

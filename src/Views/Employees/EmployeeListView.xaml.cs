@@ -380,7 +380,7 @@ namespace AltaVo.Views.Employees
         {
             // Ordinal comparison: a name with extra spaces or a different form of the same text is
             // not treated as built-in.
-            return string.Equals(employee.Name, "系统管理员", StringComparison.Ordinal);
+            return string.Equals(employee.Name, EmployeeService.SystemAdminName, StringComparison.Ordinal);
         }
 
         // ------------------------------------------------------------------

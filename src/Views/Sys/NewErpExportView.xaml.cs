@@ -56,7 +56,7 @@ namespace AltaVo.Views.Sys
             {
                 if (!this.DocsCheck.IsChecked.GetValueOrDefault())
                 {
-                    MessageBox.Show("请至少勾选一项要迁移的内容。", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    MessageBox.Show("请至少勾选一项要迁移的内容。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     return false;
                 }
             }
@@ -74,7 +74,7 @@ namespace AltaVo.Views.Sys
             // The password may be empty; only server, database and user are required.
             if (string.IsNullOrWhiteSpace(this.ServerBox.Text) || string.IsNullOrWhiteSpace(this.DatabaseBox.Text) || string.IsNullOrWhiteSpace(this.UserBox.Text))
             {
-                MessageBox.Show("请填写完整的服务器、数据库和用户名。", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show("请填写完整的服务器、数据库和用户名。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
@@ -106,13 +106,13 @@ namespace AltaVo.Views.Sys
                     }, includeArchives, includeDocs);
                     // Settings are saved only after a successful migration, so a failed attempt
                     // leaves the stored connection values unchanged.
-                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.SaveSettings(); this.ProgressText.Text = "迁移完成。"; this.ResultText.Text = "迁移完成：商品 " + result.Products + "，客户 " + result.Customers + "，供应商 " + result.Suppliers + "，结算账户 " + result.Accounts + "，仓库 " + result.Warehouses + "，员工 " + result.Employees + "，计量单位 " + result.Units + "；\r\n单据 " + result.Documents + " 张（明细 " + result.DetailLines + " 行），期初库存 " + result.InventoryRows + " 行；" + ((result.SkippedDocuments > 0) ? ("未迁移类型单据 " + result.SkippedDocuments + " 张；") : string.Empty) + "\r\n已在 NEWERP 数据库生效，可直接打开 NEWERP 查询验证。"; MessageBox.Show("迁移完成。", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk); }), new object[0]);
+                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.SaveSettings(); this.ProgressText.Text = "迁移完成。"; this.ResultText.Text = "迁移完成：商品 " + result.Products + "，客户 " + result.Customers + "，供应商 " + result.Suppliers + "，结算账户 " + result.Accounts + "，仓库 " + result.Warehouses + "，员工 " + result.Employees + "，计量单位 " + result.Units + "；\r\n单据 " + result.Documents + " 张（明细 " + result.DetailLines + " 行），期初库存 " + result.InventoryRows + " 行；" + ((result.SkippedDocuments > 0) ? ("未迁移类型单据 " + result.SkippedDocuments + " 张；") : string.Empty) + "\r\n已在 NEWERP 数据库生效，可直接打开 NEWERP 查询验证。"; MessageBox.Show("迁移完成。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); }), new object[0]);
                 }
                 catch (Exception ex)
                 {
                     // The return still runs the finally block, so the button is re-enabled after a
                     // failure as well.
-                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressPanel.Visibility = Visibility.Collapsed; MessageBox.Show("迁移失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Hand); }), new object[0]);
+                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressPanel.Visibility = Visibility.Collapsed; MessageBox.Show("迁移失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }), new object[0]);
                     return;
                 }
                 finally

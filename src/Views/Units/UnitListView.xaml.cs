@@ -110,7 +110,7 @@ namespace AltaVo.Views.Units
 
             MessageBoxResult result = MessageBox.Show("确定要删除单位「" + unit.Name + "」吗？",
                                                       "删除确认", MessageBoxButton.OKCancel,
-                                                      MessageBoxImage.Exclamation);
+                                                      MessageBoxImage.Warning);
             if (result != MessageBoxResult.OK) return;
 
             UnitService.Delete(unit.Id);

@@ -24,14 +24,14 @@ namespace AltaVo.Views.Sys
             this.DatabaseBox.Text = SettingsService.Get("NewErp.Database", "newerp");
             this.UserBox.Text = SettingsService.Get("NewErp.User", "sa");
             // No default password, so a first run shows an empty password box.
-            string text = SettingsService.Get("NewErp.Password", string.Empty);
-            if (!string.IsNullOrEmpty(text))
+            string storedPassword = SettingsService.Get("NewErp.Password", string.Empty);
+            if (!string.IsNullOrEmpty(storedPassword))
             {
                 try
                 {
                     // The stored password is Base64 of its UTF-8 bytes; a value that does not
                     // decode is ignored and the box stays empty.
-                    this.PasswordBox.Password = Encoding.UTF8.GetString(Convert.FromBase64String(text));
+                    this.PasswordBox.Password = Encoding.UTF8.GetString(Convert.FromBase64String(storedPassword));
                 }
                 catch
                 {
@@ -102,7 +102,7 @@ namespace AltaVo.Views.Sys
                     {
                         // Percent uses integer division, so done 37 of total 200 shows 18; a total
                         // of 0 shows 100 instead of dividing by zero.
-                        this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressBar.Value = ((double)((total != 0) ? (done * 100 / total) : 100)); this.ProgressText.Text = "正在迁移 " + done + " / " + total; }), new object[0]);
+                        this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressBar.Value = (total != 0) ? (done * 100 / total) : 100; this.ProgressText.Text = "正在迁移 " + done + " / " + total; }), new object[0]);
                     }, includeArchives, includeDocs);
                     // Settings are saved only after a successful migration, so a failed attempt
                     // leaves the stored connection values unchanged.

@@ -102,24 +102,24 @@ namespace AltaVo.Views.Sys
                     {
                         // Percent uses integer division, so done 37 of total 200 shows 18; a total
                         // of 0 shows 100 instead of dividing by zero.
-                        this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressBar.Value = (total != 0) ? (done * 100 / total) : 100; this.ProgressText.Text = "正在迁移 " + done + " / " + total; }), new object[0]);
+                        this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressBar.Value = (total != 0) ? (done * 100 / total) : 100; this.ProgressText.Text = "正在迁移 " + done + " / " + total; }));
                     }, includeArchives, includeDocs);
                     // Settings are saved only after a successful migration, so a failed attempt
                     // leaves the stored connection values unchanged.
-                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.SaveSettings(); this.ProgressText.Text = "迁移完成。"; this.ResultText.Text = "迁移完成：商品 " + result.Products + "，客户 " + result.Customers + "，供应商 " + result.Suppliers + "，结算账户 " + result.Accounts + "，仓库 " + result.Warehouses + "，员工 " + result.Employees + "，计量单位 " + result.Units + "；\r\n单据 " + result.Documents + " 张（明细 " + result.DetailLines + " 行），期初库存 " + result.InventoryRows + " 行；" + ((result.SkippedDocuments > 0) ? ("未迁移类型单据 " + result.SkippedDocuments + " 张；") : string.Empty) + "\r\n已在 NEWERP 数据库生效，可直接打开 NEWERP 查询验证。"; MessageBox.Show("迁移完成。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); }), new object[0]);
+                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.SaveSettings(); this.ProgressText.Text = "迁移完成。"; this.ResultText.Text = "迁移完成：商品 " + result.Products + "，客户 " + result.Customers + "，供应商 " + result.Suppliers + "，结算账户 " + result.Accounts + "，仓库 " + result.Warehouses + "，员工 " + result.Employees + "，计量单位 " + result.Units + "；\r\n单据 " + result.Documents + " 张（明细 " + result.DetailLines + " 行），期初库存 " + result.InventoryRows + " 行；" + ((result.SkippedDocuments > 0) ? ("未迁移类型单据 " + result.SkippedDocuments + " 张；") : string.Empty) + "\r\n已在 NEWERP 数据库生效，可直接打开 NEWERP 查询验证。"; MessageBox.Show("迁移完成。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); }));
                 }
                 catch (Exception ex)
                 {
                     // The return still runs the finally block, so the button is re-enabled after a
                     // failure as well.
-                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressPanel.Visibility = Visibility.Collapsed; MessageBox.Show("迁移失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }), new object[0]);
+                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.ProgressPanel.Visibility = Visibility.Collapsed; MessageBox.Show("迁移失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }));
                     return;
                 }
                 finally
                 {
                     // Queued after the success or failure message, so the button comes back once
                     // that dispatch has been posted.
-                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.MigrateButton.IsEnabled = true; }), new object[0]);
+                    this.Dispatcher.BeginInvoke(new Action(delegate{ this.MigrateButton.IsEnabled = true; }));
                 }
             });
         }

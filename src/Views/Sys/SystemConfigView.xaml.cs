@@ -93,7 +93,7 @@ namespace AltaVo.Views.Sys
             string folder = (BackupFolderBox.Text ?? string.Empty).Trim();
             // An empty or whitespace-only box falls back to the same default folder that the "默认"
             // link fills in.
-            SystemService.BackupFolder = folder.Length == 0 ? "D:\\数据库备份" : folder;
+            SystemService.BackupFolder = folder.Length == 0 ? SystemService.DefaultBackupFolder : folder;
 
             MessageBox.Show("系统配置已保存。", "提示",
                 MessageBoxButton.OK, MessageBoxImage.Information);
@@ -113,7 +113,7 @@ namespace AltaVo.Views.Sys
         /// <summary>默认：恢复默认备份目录。</summary>
         private void DefaultFolder_Click(object sender, MouseButtonEventArgs e)
         {
-            BackupFolderBox.Text = "D:\\数据库备份";
+            BackupFolderBox.Text = SystemService.DefaultBackupFolder;
         }
 
         /// <summary>打开目录。</summary>
@@ -122,7 +122,7 @@ namespace AltaVo.Views.Sys
             string folder = (BackupFolderBox.Text ?? string.Empty).Trim();
             if (folder.Length == 0)
             {
-                folder = "D:\\数据库备份";
+                folder = SystemService.DefaultBackupFolder;
             }
 
             // The folder is created first so that opening it never targets a missing directory,

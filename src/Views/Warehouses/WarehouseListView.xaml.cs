@@ -189,7 +189,7 @@ namespace AltaVo.Views.Warehouses
                            + string.Join("、", Headers);
             }
 
-            var list = new List<Warehouse>();
+            var warehouses = new List<Warehouse>();
             var skipped = 0;
             // Starts at 1 to skip the header row.
             for (var r = 1; r < rows.Count; r++)
@@ -200,7 +200,7 @@ namespace AltaVo.Views.Warehouses
                 if (IsBlank(row)) continue;
                 var name = Cell(row, columns, "仓库名称");
                 if (string.IsNullOrEmpty(name)) { skipped++; continue; }
-                list.Add(new Warehouse
+                warehouses.Add(new Warehouse
                 {
                     Name = name,
                     Location = Cell(row, columns, "仓库地址"),
@@ -208,9 +208,9 @@ namespace AltaVo.Views.Warehouses
                 });
             }
             // All rows go in one call, and only when there is at least one row.
-            if (list.Count > 0) WarehouseService.InsertMany(list);
+            if (warehouses.Count > 0) WarehouseService.InsertMany(warehouses);
 
-            var summary = "成功导入 " + list.Count + " 个仓库。";
+            var summary = "成功导入 " + warehouses.Count + " 个仓库。";
             if (skipped > 0) summary += "\n跳过 " + skipped + " 行：仓库名称为空。";
             return summary;
         }

@@ -76,14 +76,14 @@ namespace AltaVo.Views.Warehouses
         private void Confirm()
         {
             // Covers OK with no rows or no selection; the dialog stays open.
-            if (!(Grid.SelectedItem is Warehouse w))
+            if (!(Grid.SelectedItem is Warehouse warehouse))
             {
                 MessageBox.Show("请先选中一个仓库。", "提示",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             // Set before DialogResult, because setting DialogResult closes the window.
-            SelectedWarehouse = w;
+            SelectedWarehouse = warehouse;
             DialogResult = true;
         }
 
@@ -117,8 +117,8 @@ namespace AltaVo.Views.Warehouses
             if (property == null) return 0;
             var left = property.GetValue(a);
             var right = property.GetValue(b);
-            if (left is string l)
-                return string.Compare(l, (string)right, StringComparison.CurrentCulture);
+            if (left is string leftText)
+                return string.Compare(leftText, (string)right, StringComparison.CurrentCulture);
             if (left is byte || left is sbyte || left is short || left is ushort || left is int
                 || left is uint || left is long || left is ulong || left is float || left is double
                 || left is decimal)

@@ -60,9 +60,9 @@ namespace AltaVo.Views.IncomeExpenses
 
         private static string NullIfEmpty(System.Windows.Controls.TextBox box)
         {
-            string v = box.Text.Trim();
+            string text = box.Text.Trim();
             // An empty or whitespace-only remark is stored as null, not as an empty string.
-            return v.Length == 0 ? null : v;
+            return text.Length == 0 ? null : text;
         }
 
         private void ShowError(string message)

@@ -90,19 +90,19 @@ namespace AltaVo.Views.Sys
             // Highlight selected
             for (int i = 0; i < TocPanel.Children.Count; i++)
             {
-                if (TocPanel.Children[i] is Button b)
+                if (TocPanel.Children[i] is Button button)
                 {
                     if (i == index)
                     {
-                        b.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E8DCC6"));
-                        b.FontWeight = FontWeights.Bold;
-                        b.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B8560C"));
+                        button.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E8DCC6"));
+                        button.FontWeight = FontWeights.Bold;
+                        button.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B8560C"));
                     }
                     else
                     {
-                        b.Background = Brushes.Transparent;
-                        b.FontWeight = FontWeights.Normal;
-                        b.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6B4423"));
+                        button.Background = Brushes.Transparent;
+                        button.FontWeight = FontWeights.Normal;
+                        button.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6B4423"));
                     }
                 }
             }

@@ -93,7 +93,7 @@ namespace AltaVo.Services
             double titleSize = template.TitleFontSize > 0 ? template.TitleFontSize : 20;
             if (template.ShowCompany)
             {
-                string company = SettingsService.Get("Company.Name", string.Empty).Trim();
+                string company = SettingsService.Get(SystemService.KeyCompanyName, string.Empty).Trim();
                 if (company.Length > 0)
                 {
                     document.Blocks.Add(new Paragraph(new Run(company))

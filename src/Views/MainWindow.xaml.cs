@@ -194,7 +194,7 @@ namespace AltaVo.Views
             // The backup setting is read after the confirmation, so a cancelled exit never backs
             // up. A silent exit from auto-lock still backs up, but shows no message boxes either
             // way.
-            if (!SettingsService.GetBool("System.BackupOnExit", true)) return;  // 已关闭自动备份
+            if (!SettingsService.GetBool(SystemService.KeyBackupOnExit, true)) return;  // 已关闭自动备份
             try
             {
                 SystemService.Backup(SystemService.BackupFolder);
@@ -230,12 +230,12 @@ namespace AltaVo.Views
         /// <summary>闲置超过设定分钟数则弹出登录框锁定；取消登录则退出程序。</summary>
         private void CheckAutoLock()
         {
-            if (!SettingsService.GetBool("System.AutoLock", true))
+            if (!SettingsService.GetBool(SystemService.KeyAutoLock, true))
             {
                 _lastActivity = DateTime.Now;   // 关闭时持续重置，避免功能关闭期间累积闲置计时
                 return;
             }
-            int minutes = SettingsService.GetInt("System.AutoLockMinutes", 10);
+            int minutes = SettingsService.GetInt(SystemService.KeyAutoLockMinutes, 10);
             // A value of zero or below turns locking off without resetting the idle time; 10
             // minutes is used when the setting is absent.
             if (minutes < 1) return;

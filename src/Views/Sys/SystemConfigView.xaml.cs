@@ -37,12 +37,12 @@ namespace AltaVo.Views.Sys
         /// <summary>加载当前配置到界面。</summary>
         private void LoadSettings()
         {
-            CompanyBox.Text = SettingsService.Get("Company.Name", string.Empty);
-            AddressBox.Text = SettingsService.Get("Company.Address", string.Empty);
-            PhoneBox.Text = SettingsService.Get("Company.Phone", string.Empty);
-            EmailBox.Text = SettingsService.Get("Company.Email", string.Empty);
+            CompanyBox.Text = SettingsService.Get(SystemService.KeyCompanyName, string.Empty);
+            AddressBox.Text = SettingsService.Get(SystemService.KeyCompanyAddress, string.Empty);
+            PhoneBox.Text = SettingsService.Get(SystemService.KeyCompanyPhone, string.Empty);
+            EmailBox.Text = SettingsService.Get(SystemService.KeyCompanyEmail, string.Empty);
 
-            string industry = SettingsService.Get("Company.Industry", Industries[0]);
+            string industry = SettingsService.Get(SystemService.KeyCompanyIndustry, Industries[0]);
             // Preselect the first industry so that a stored value not in the list still leaves a
             // valid selection.
             IndustryBox.SelectedItem = Industries[0];
@@ -57,11 +57,11 @@ namespace AltaVo.Views.Sys
                 }
             }
 
-            AllowNegativeCheck.IsChecked = SettingsService.GetBool("System.AllowNegative", true);
-            CheckUpdateCheck.IsChecked = SettingsService.GetBool("System.CheckUpdate", true);
-            AutoLockCheck.IsChecked = SettingsService.GetBool("System.AutoLock", true);
-            AutoLockBox.Text = SettingsService.GetInt("System.AutoLockMinutes", 10).ToString();
-            BackupOnExitCheck.IsChecked = SettingsService.GetBool("System.BackupOnExit", true);
+            AllowNegativeCheck.IsChecked = SettingsService.GetBool(SystemService.KeyAllowNegative, true);
+            CheckUpdateCheck.IsChecked = SettingsService.GetBool(SystemService.KeyCheckUpdate, true);
+            AutoLockCheck.IsChecked = SettingsService.GetBool(SystemService.KeyAutoLock, true);
+            AutoLockBox.Text = SettingsService.GetInt(SystemService.KeyAutoLockMinutes, 10).ToString();
+            BackupOnExitCheck.IsChecked = SettingsService.GetBool(SystemService.KeyBackupOnExit, true);
             BackupFolderBox.Text = SystemService.BackupFolder;
         }
 
@@ -77,18 +77,18 @@ namespace AltaVo.Views.Sys
             }
 
             // Nothing is written until the user clicks OK, and then every item is written at once.
-            SettingsService.Set("Company.Name", CompanyBox.Text.Trim());
-            SettingsService.Set("Company.Address", AddressBox.Text.Trim());
-            SettingsService.Set("Company.Phone", PhoneBox.Text.Trim());
-            SettingsService.Set("Company.Email", EmailBox.Text.Trim());
+            SettingsService.Set(SystemService.KeyCompanyName, CompanyBox.Text.Trim());
+            SettingsService.Set(SystemService.KeyCompanyAddress, AddressBox.Text.Trim());
+            SettingsService.Set(SystemService.KeyCompanyPhone, PhoneBox.Text.Trim());
+            SettingsService.Set(SystemService.KeyCompanyEmail, EmailBox.Text.Trim());
             // With no selection, an empty string is stored rather than null.
-            SettingsService.Set("Company.Industry", Convert.ToString(IndustryBox.SelectedItem) ?? string.Empty);
+            SettingsService.Set(SystemService.KeyCompanyIndustry, Convert.ToString(IndustryBox.SelectedItem) ?? string.Empty);
 
-            SettingsService.SetBool("System.AllowNegative", AllowNegativeCheck.IsChecked == true);
-            SettingsService.SetBool("System.CheckUpdate", CheckUpdateCheck.IsChecked == true);
-            SettingsService.SetBool("System.AutoLock", AutoLockCheck.IsChecked == true);
-            SettingsService.SetInt("System.AutoLockMinutes", minutes);
-            SettingsService.SetBool("System.BackupOnExit", BackupOnExitCheck.IsChecked == true);
+            SettingsService.SetBool(SystemService.KeyAllowNegative, AllowNegativeCheck.IsChecked == true);
+            SettingsService.SetBool(SystemService.KeyCheckUpdate, CheckUpdateCheck.IsChecked == true);
+            SettingsService.SetBool(SystemService.KeyAutoLock, AutoLockCheck.IsChecked == true);
+            SettingsService.SetInt(SystemService.KeyAutoLockMinutes, minutes);
+            SettingsService.SetBool(SystemService.KeyBackupOnExit, BackupOnExitCheck.IsChecked == true);
 
             string folder = (BackupFolderBox.Text ?? string.Empty).Trim();
             // An empty or whitespace-only box falls back to the same default folder that the "默认"

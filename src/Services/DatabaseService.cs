@@ -462,15 +462,15 @@ namespace AltaVo.Services
                 ExecuteNonQuery(conn, transaction, "INSERT INTO warehouses (name, location, remark) VALUES ('总仓库', '', '系统自动创建')");
             }
 
-            if (ScalarLong(conn, transaction, $"SELECT COUNT(*) FROM employees WHERE name = {Quote("系统管理员")}") == 0)
+            if (ScalarLong(conn, transaction, $"SELECT COUNT(*) FROM employees WHERE name = {Quote(EmployeeService.SystemAdminName)}") == 0)
             {
-                ExecuteNonQuery(conn, transaction, $"INSERT INTO employees (code, name, department, phone, remark) VALUES ({Quote(EmployeeService.SystemAdminCode)}, {Quote("系统管理员")}, '', '', '系统自动创建')");
+                ExecuteNonQuery(conn, transaction, $"INSERT INTO employees (code, name, department, phone, remark) VALUES ({Quote(EmployeeService.SystemAdminCode)}, {Quote(EmployeeService.SystemAdminName)}, '', '', '系统自动创建')");
             }
             else
             {
                 // The code is reassigned only if no other employee already holds it, so two rows
                 // never end up sharing the system admin code.
-                ExecuteNonQuery(conn, transaction, $"UPDATE employees SET code={Quote(EmployeeService.SystemAdminCode)} WHERE name={Quote("系统管理员")} AND IFNULL(code,'')<>{Quote(EmployeeService.SystemAdminCode)} AND NOT EXISTS (SELECT 1 FROM employees e2 WHERE e2.code={Quote(EmployeeService.SystemAdminCode)} AND e2.id<>employees.id)");
+                ExecuteNonQuery(conn, transaction, $"UPDATE employees SET code={Quote(EmployeeService.SystemAdminCode)} WHERE name={Quote(EmployeeService.SystemAdminName)} AND IFNULL(code,'')<>{Quote(EmployeeService.SystemAdminCode)} AND NOT EXISTS (SELECT 1 FROM employees e2 WHERE e2.code={Quote(EmployeeService.SystemAdminCode)} AND e2.id<>employees.id)");
             }
 
             if (ScalarLong(conn, transaction, "SELECT COUNT(*) FROM units") == 0)

@@ -142,14 +142,7 @@ WHERE i.product_id IS NOT NULL
                  @stocktaking, @transfer, @otherIn, @otherOut)
 ORDER BY d.date, d.id, i.id", conn))
             {
-                cmd.Parameters.AddWithValue("@sale", "销售单");
-                cmd.Parameters.AddWithValue("@saleReturn", "销售退货单");
-                cmd.Parameters.AddWithValue("@purchase", "进货单");
-                cmd.Parameters.AddWithValue("@purchaseReturn", "进货退货单");
-                cmd.Parameters.AddWithValue("@stocktaking", "盘点单");
-                cmd.Parameters.AddWithValue("@transfer", "调拨单");
-                cmd.Parameters.AddWithValue("@otherIn", "其它入库单");
-                cmd.Parameters.AddWithValue("@otherOut", "其它出库单");
+                StockFlowService.AddGoodsDocTypeParameters(cmd);
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())

@@ -227,14 +227,7 @@ WHERE d.type IN (@sale, @saleReturn, @purchase, @purchaseReturn,
                  @stocktaking, @transfer, @otherIn, @otherOut)
 ORDER BY d.date, d.id, i.id", conn))
             {
-                cmd.Parameters.AddWithValue("@sale", "销售单");
-                cmd.Parameters.AddWithValue("@saleReturn", "销售退货单");
-                cmd.Parameters.AddWithValue("@purchase", "进货单");
-                cmd.Parameters.AddWithValue("@purchaseReturn", "进货退货单");
-                cmd.Parameters.AddWithValue("@stocktaking", "盘点单");
-                cmd.Parameters.AddWithValue("@transfer", "调拨单");
-                cmd.Parameters.AddWithValue("@otherIn", "其它入库单");
-                cmd.Parameters.AddWithValue("@otherOut", "其它出库单");
+                AddGoodsDocTypeParameters(cmd);
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
@@ -322,6 +315,19 @@ ORDER BY d.date, d.id, i.id", conn))
                 }
             }
             return lines;
+        }
+
+        /// <summary>绑定进销存明细查询里 8 种货品单据的类型参数（@sale … @otherOut）。</summary>
+        internal static void AddGoodsDocTypeParameters(SQLiteCommand cmd)
+        {
+            cmd.Parameters.AddWithValue("@sale", "销售单");
+            cmd.Parameters.AddWithValue("@saleReturn", "销售退货单");
+            cmd.Parameters.AddWithValue("@purchase", "进货单");
+            cmd.Parameters.AddWithValue("@purchaseReturn", "进货退货单");
+            cmd.Parameters.AddWithValue("@stocktaking", "盘点单");
+            cmd.Parameters.AddWithValue("@transfer", "调拨单");
+            cmd.Parameters.AddWithValue("@otherIn", "其它入库单");
+            cmd.Parameters.AddWithValue("@otherOut", "其它出库单");
         }
 
         private static Dictionary<long, double> LoadCatalogPrices()
